@@ -1,0 +1,23 @@
+using VelmeRex.Dodalu.Core.Models;
+using VelmeRex.MetalChain;
+
+namespace VelmeRex.Dodalu.Core.Commands;
+
+public sealed record BoardCardInput(
+    string Id,
+    string Title,
+    string Summary,
+    string Details,
+    string Stage,
+    IReadOnlyList<string>? Tags,
+    IReadOnlyList<BoardTodo>? Todos,
+    BoardClosure? Closure,
+    bool Delete = false);
+
+public sealed record ListCardsResult(int Count, IReadOnlyList<CardRecord> Cards);
+
+public sealed record CreateCardRequest(string ProjectRoot, BoardCardInput Card) : IRequest<CreateCardResult>;
+public sealed record CreateCardResult(bool Created, CardRecord Card);
+
+public sealed record UpdateCardRequest(string ProjectRoot, BoardCardInput Card) : IRequest<UpdateCardResult>;
+public sealed record UpdateCardResult(bool Updated, CardRecord Card);
