@@ -13,7 +13,7 @@ public sealed class BoardTemplateStore
     public const string ContentFileName = "dodalu.json";
     public const string LookFileName = "dodalu.ui.json";
 
-    private readonly JsonSerializerOptions _json = DodaluJsonOptions.Create(writeIndented: true);
+    private readonly JsonSerializerOptions _json = DodaluJsonOptions.Create(indented: true);
     private readonly string _templatesRoot;
 
     public BoardTemplateStore()

@@ -16,7 +16,7 @@ public sealed class DodaluBoardStore
     private readonly DodaluLookStore _lookStore;
     private readonly DodaluLookSeedService _lookSeeds;
     private readonly SemaphoreSlim _gate = new(1, 1);
-    private readonly JsonSerializerOptions _json = DodaluJsonOptions.Create(writeIndented: true);
+    private readonly JsonSerializerOptions _json = DodaluJsonOptions.Create(indented: true);
     /// <summary>
     /// One-shot key read by the next UpdateStateAsync and passed to BeforePersist as CoalesceKey.
     /// It is cleared even when that update saves nothing.

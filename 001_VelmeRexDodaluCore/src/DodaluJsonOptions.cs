@@ -9,7 +9,7 @@ public static class DodaluJsonOptions
     /// Camel-case names and omitted nulls shape the stored file, so changing either changes the
     /// bytes that the store compares before it saves.
     /// </summary>
-    public static JsonSerializerOptions Create(bool indented)
+    public static JsonSerializerOptions Create(bool indented = true)
     {
         return new JsonSerializerOptions
         {

@@ -103,9 +103,9 @@ public static class EffortFormat
         return ((long)ceiling).ToString(CultureInfo.InvariantCulture);
     }
 
-    public static string FormatWithSuffix(decimal value, string? suffix, bool ceilingWhole = false)
+    public static string FormatWithSuffix(decimal value, string? suffix, bool ceilingWhole = false, bool withLeadingSpace = false)
     {
-        var number = ceilingWhole ? FormatCeiling(value) : FormatDisplay(value);
+        var number = (withLeadingSpace ? " " : "") + (ceilingWhole ? FormatCeiling(value) : FormatDisplay(value));
         var trimmedSuffix = (suffix ?? "").Trim();
         return trimmedSuffix.Length == 0 ? number : $"{number} {trimmedSuffix}";
     }

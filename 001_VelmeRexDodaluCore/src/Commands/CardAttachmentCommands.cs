@@ -9,7 +9,7 @@ namespace VelmeRex.Dodalu.Core.Commands;
 public sealed record LinkCardAttachmentResult(
     bool Linked,
     bool AlreadyLinked,
-    CardAttachment Attachment,
+    CardAttachment? Attachment,
     CardRecord Card);
 
 public sealed record UnlinkCardAttachmentRequest(

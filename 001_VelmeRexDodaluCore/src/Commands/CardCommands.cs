@@ -3,17 +3,6 @@ using VelmeRex.MetalChain;
 
 namespace VelmeRex.Dodalu.Core.Commands;
 
-public sealed record BoardCardInput(
-    string Id,
-    string Title,
-    string Summary,
-    string Details,
-    string Stage,
-    IReadOnlyList<string>? Tags,
-    IReadOnlyList<BoardTodo>? Todos,
-    BoardClosure? Closure,
-    bool Delete = false);
-
 public sealed record ListCardsResult(int Count, IReadOnlyList<CardRecord> Cards);
 
 public sealed record CreateCardRequest(string ProjectRoot, BoardCardInput Card) : IRequest<CreateCardResult>;

@@ -221,7 +221,7 @@ public sealed class AdjustCardsTagsHandler(DodaluBoardStore store)
                 // string.
                 var before = TagSnapshot(card);
                 TagAssignment.ApplyToCard(board, card,
-                    assignments: null, addTagIds: addTags, removeTagIds: removeTags);
+                    tags: null, addTags: addTags, removeTags: removeTags);
                 if (!string.Equals(before, TagSnapshot(card), StringComparison.Ordinal))
                     changedIds.Add(card.Id);
             }

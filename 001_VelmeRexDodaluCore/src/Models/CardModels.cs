@@ -50,6 +50,11 @@ public enum BucketChildDisposition
     MoveToStage,
 
     /// <summary>
+    /// Another name for <see cref="MoveToStage"/>.
+    /// </summary>
+    MoveToParentStage = MoveToStage,
+
+    /// <summary>
     /// Archives child cards in the same traversal as the bucket.
     /// </summary>
     Archive,
