@@ -17,17 +17,19 @@ public static class MarkdownSyntaxHelp
     /// <param name="scope">
     /// Full reference or a compact help for short bodies such as option descriptions.
     /// </param>
-    /// <param name="expandEditor">
+    /// <param name="showHelp">
     /// When true (default), the edit control gets all remaining vertical space so
     /// long bodies are readable without inner scrolling, and the help panel is revealed below it.
     /// Pass false when the edit control must keep its natural height.
     /// </param>
+    /// <param name="helpTopPadding">Diameter of the "?" button.</param>
     /// <param name="betweenEditorAndHelp">Optional control shown below the edit control and above syntax help.</param>
     /// <param name="focusTarget">
     /// Control that should receive focus when closing the help via the toggle button (defaults to
     /// <paramref name="editControl"/>). Pass the inner code editor when the wrapped control is a composite.
     /// </param>
-    public static Control CreateShell(Control editControl, MarkdownSyntaxHelpScope scope, bool expandEditor = true, double helpButtonSize = 22.0, Control? betweenEditorAndHelp = null, Control? focusTarget = null)
+    /// <param name="overlayLeft">Puts the "?" at the lower-left corner instead of the lower-right.</param>
+    public static Control CreateShell(Control editControl, MarkdownSyntaxHelpScope scope, bool showHelp = true, double helpTopPadding = 22.0, Control? betweenEditorAndHelp = null, Control? focusTarget = null, bool overlayLeft = false)
     {
         // focusTarget defaults to the edit control, so the same control receives F1, loses focus
         // and is refocused.
@@ -40,10 +42,10 @@ public static class MarkdownSyntaxHelp
 
         //NOTE: the "?" is overlaid on the editor's corner instead of in a row below it, so
         //the editor occupies the full wrapper area.
-        var helpButton = CreateHelpButton(helpButtonSize);
-        helpButton.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Right;
+        var helpButton = CreateHelpButton(helpTopPadding);
+        helpButton.HorizontalAlignment = overlayLeft ? global::Avalonia.Layout.HorizontalAlignment.Left : global::Avalonia.Layout.HorizontalAlignment.Right;
         helpButton.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Bottom;
-        helpButton.Margin = new Thickness(0, 0, 8, 8);
+        helpButton.Margin = overlayLeft ? new Thickness(8, 0, 0, 8) : new Thickness(0, 0, 8, 8);
         // The button shares the single grid cell with the editor. The higher ZIndex keeps it drawn
         // and clickable above the text.
         helpButton.ZIndex = 10;
@@ -102,7 +104,7 @@ public static class MarkdownSyntaxHelp
                 SetOpen(false);
             }, global::Avalonia.Threading.DispatcherPriority.Input);
 
-        if (expandEditor)
+        if (showHelp)
         {
             // Row 0 is star-sized, so the editor takes all leftover height. The optional control
             // and the help get Auto rows below it.

@@ -6,7 +6,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using VelmeRex.MetalOculus.Core;
 
 namespace VelmeRex.MetalOculus.Avalonia;
 

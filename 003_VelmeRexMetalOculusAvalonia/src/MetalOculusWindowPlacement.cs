@@ -3,7 +3,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Platform;
-using VelmeRex.MetalOculus.Core;
 
 namespace VelmeRex.MetalOculus.Avalonia;
 

@@ -11,4 +11,4 @@ namespace VelmeRex.MetalOculus.Avalonia;
 /// Strongly names whether a syntax-help catalog describes a structured card
 /// summary or a Markdown document.
 /// </summary>
-public enum MarkdownSyntaxHelpScope { CardSummary, Document }
+public enum MarkdownSyntaxHelpScope { CardSummary, Document, CompactOption = CardSummary, Mini = CardSummary }
