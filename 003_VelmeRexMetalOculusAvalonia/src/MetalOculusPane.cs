@@ -184,12 +184,12 @@ public sealed class MetalOculusPane : UserControl
     }
 
     /// <summary>
-    /// Takes a saved layout. Whether the pane is open stays as it is.
+    /// Takes a saved layout and lays the pane out again. Whether the pane is open stays as it is,
+    /// because the container's layout pass takes that from the pane.
     /// </summary>
     public void RestoreLayout(DockablePaneState state)
     {
         State.CopyFrom(state);
-        State.IsOpen = IsOpen;
         _container?.ApplyLayout();
     }
 

@@ -43,9 +43,9 @@ public static class DockableWorkspaceLayout
     public static void Apply(Grid workspace, Control center, DockableWorkspacePane[] panes)
     {
         // Only open panes whose panel is in this grid take a column; closed and floating ones do not.
+        // Each side keeps the panes' Order, which the array already has.
         var docked = panes
             .Where(pane => pane.State.IsOpen && pane.State.Placement != DockablePanePlacement.Floating && pane.Panel.Parent == workspace)
-            .OrderBy(static pane => pane.Order)
             .ToList();
 
         workspace.ColumnDefinitions.Clear();
