@@ -101,6 +101,7 @@ public sealed class CardClipboardOperations
             Mode = string.Equals(mode, "cut", StringComparison.OrdinalIgnoreCase) ? "cut" : "copy",
             SourceProjectRoot = Path.GetFullPath(projectRoot),
             SourceProjectId = state.ProjectId,
+            SourceSpecDocumentsDirectory = state.SpecDocumentsDirectory,
             Items = items,
             Tags = tags
         };
@@ -331,7 +332,7 @@ public sealed class CardClipboardOperations
         {
             try
             {
-                await WriteSpecAsync(destinationProjectRoot, destState, newId, markdown, oldId, rewrite, cancellationToken);
+                await WriteSpecAsync(destinationProjectRoot, destState, newId, markdown, oldId, rewrite, payload.SourceSpecDocumentsDirectory, cancellationToken);
             }
             catch (Exception ex)
             {
@@ -588,6 +589,7 @@ public sealed class CardClipboardOperations
         string markdown,
         string oldId,
         bool rewriteAttachmentPaths,
+        string? sourceSpecDocumentsDirectory,
         CancellationToken cancellationToken)
     {
         var card = DodaluBoardRules.FindCard(state, newId);
@@ -605,13 +607,13 @@ public sealed class CardClipboardOperations
         }
 
         var content = markdown ?? string.Empty;
-        // Every reference to "{specDir}/{oldId}" is changed to point at the new card's folder.
-        // Example: with specDir "specs", old "12" and new "40", "specs/12/a.png" becomes
+        // Every reference to "{sourceSpecDir}/{oldId}" is changed to point at the new card's folder.
+        // Example: with both spec dirs "specs", old "12" and new "40", "specs/12/a.png" becomes
         // "specs/40/a.png". The match is a plain prefix, so "specs/120" would also become
         // "specs/400".
         if (rewriteAttachmentPaths && !string.IsNullOrWhiteSpace(oldId))
         {
-            content = RewriteSpecAttachmentPaths(content, state.SpecDocumentsDirectory, oldId, newId);
+            content = RewriteSpecAttachmentPaths(content, state.SpecDocumentsDirectory, oldId, newId, sourceSpecDocumentsDirectory);
         }
 
         await File.WriteAllTextAsync(absolute, content, Encoding.UTF8, cancellationToken);
@@ -907,17 +909,18 @@ public sealed class CardClipboardOperations
         }
     }
 
-    public static string RewriteSpecAttachmentPaths(string markdown, string specDocumentsDirectory, string oldId, string newId)
+    public static string RewriteSpecAttachmentPaths(string markdown, string specDocumentsDirectory, string oldId, string newId, string? sourceSpecDocumentsDirectory = null)
     {
-        // The markdown is returned unchanged when either id is blank or the two ids are equal.
+        var dir = DodaluBoardRules.NormalizeSpecDocumentsDirectory(specDocumentsDirectory);
+        var sourceDir = DodaluBoardRules.NormalizeSpecDocumentsDirectory(sourceSpecDocumentsDirectory ?? specDocumentsDirectory);
+        // The markdown is returned unchanged when either id is blank or the two folders are the same.
         if (string.IsNullOrEmpty(markdown) || string.IsNullOrWhiteSpace(oldId) || string.IsNullOrWhiteSpace(newId)
-            || string.Equals(oldId, newId, StringComparison.OrdinalIgnoreCase))
+            || (string.Equals(oldId, newId, StringComparison.OrdinalIgnoreCase) && string.Equals(dir, sourceDir, StringComparison.OrdinalIgnoreCase)))
         {
             return markdown;
         }
 
-        var dir = DodaluBoardRules.NormalizeSpecDocumentsDirectory(specDocumentsDirectory);
-        var oldPrefix = $"{dir}/{oldId}";
+        var oldPrefix = $"{sourceDir}/{oldId}";
         var newPrefix = $"{dir}/{newId}";
         return Regex.Replace(
             markdown,
