@@ -10,7 +10,7 @@ public static class BoardCatalogOrdering
     {
         var sortBy = BoardSortModes.FromSettings(settings.BoardAutoSort, settings.BoardSortBy);
         // With sorting off or at most one tile, the input list itself is returned, not a copy.
-        if (sortBy == BoardSortBy.None || tiles.Count <= 1)
+        if (sortBy == BoardSortBy.AsArranged || tiles.Count <= 1)
         {
             return tiles;
         }

@@ -1,7 +1,5 @@
 using VelmeRex.Dodalu.App.Models;
-using VelmeRex.Dodalu.App.Services.Ai;
 using VelmeRex.Dodalu.App.Services.Shell;
-using VelmeRex.Dodalu.App.Services.Workspace;
 using System.IO;
 using System.Threading;
 using VelmeRex.MetalChain;

@@ -176,7 +176,7 @@ public sealed partial class MainWindow : Window
         _projectStateWatcher = new ProjectStateWatcherController(_projects);
         _projectStateWatcher.StateReloaded += async (_, args) =>
             await OnForeignBoardStateReloadedAsync(args.ProjectRoot, args.State);
-        _boardStore.BeforeUpdateSave = OnBoardStoreBeforeUpdateSave;
+        _boardStore.BeforePersist = snapshot => { if (snapshot.ContentJson is { } json) OnBoardStoreBeforeUpdateSave(snapshot.ProjectRoot, json); };
         // Post puts the button refresh on the UI thread whichever thread raises Changed.
         _boardUndo.Changed += (_, _) => Dispatcher.UIThread.Post(UpdateUndoRedoButtons);
 
