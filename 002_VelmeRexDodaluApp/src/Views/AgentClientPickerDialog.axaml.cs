@@ -8,7 +8,7 @@ using VelmeRex.Dodalu.App.Services;
 
 namespace VelmeRex.Dodalu.App.Views;
 
-public sealed class AgentClientPickerDialog : Window
+public sealed partial class AgentClientPickerDialog : Window
 {
     private readonly StackPanel _clientsPanel;
     private readonly TextBlock _titleText;
@@ -124,3 +124,10 @@ public sealed record AgentClientOption(
     string Label,
     bool IsSelected,
     bool IsEnabled = true);
+
+public enum AgentClientPickerOutcome
+{
+    Confirmed,
+    Dismissed,
+    Install
+}

@@ -72,3 +72,10 @@ public sealed partial class AttachmentClearDialog : Window
         return result ?? AttachmentClearChoice.Cancel;
     }
 }
+
+public enum AttachmentClearChoice
+{
+    Cancel,
+    DeleteFile,
+    Dissociate
+}

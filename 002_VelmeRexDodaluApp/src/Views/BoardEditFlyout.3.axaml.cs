@@ -10,7 +10,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using VelmeRex.Dodalu.Core.Models;
-using VelmeRex.Dodalu.Core.Services;
 
 namespace VelmeRex.Dodalu.App.Views;
 

@@ -5,12 +5,8 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Dodalu.Platform;
-using Dodalu.ViewModels;
 using VelmeRex.Dodalu.App;
-using VelmeRex.Dodalu.App.ViewModels;
 using VelmeRex.Dodalu.Core.Models;
-using VelmeRex.Dodalu.Core.Services;
 
 namespace VelmeRex.Dodalu.App.Views;
 

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using VelmeRex.Dodalu.App.Services;
 using VelmeRex.Dodalu.Core.Models;
 using VelmeRex.MetalChain;
-using VelmeRex.MetalOculus.Avalonia.Controls;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using AControl = Avalonia.Controls.Control;

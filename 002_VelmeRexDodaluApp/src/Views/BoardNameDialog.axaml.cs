@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Dodalu.Platform;
 
 namespace VelmeRex.Dodalu.App.Views;
 

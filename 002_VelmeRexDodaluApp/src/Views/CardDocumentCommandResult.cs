@@ -19,3 +19,10 @@ public sealed record CardDocumentCommandResult(
     public static CardDocumentCommandResult Failed(string title, string message) =>
         new(CardDocumentCommandOutcome.Failed, null, title, message);
 }
+
+public enum CardDocumentCommandOutcome
+{
+    Shown,
+    NoChange,
+    Failed
+}

@@ -20,7 +20,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AvaloniaEdit;
 using VelmeRex.Dodalu.Core;
-using VelmeRex.Dodalu.Core.AttachmentCopySizing;
+using static VelmeRex.Dodalu.Core.AttachmentCopySizing;
 using VelmeRex.Dodalu.Core.Models;
 using VelmeRex.MetalOculus.Avalonia;
 using AvaloniaEdit.Document;
@@ -32,7 +32,7 @@ using VelmeRex.Dodalu.App.Services;
 
 namespace VelmeRex.Dodalu.App.Views;
 
-public sealed class CardEditDialog : UserControl
+public sealed partial class CardEditDialog : UserControl
 {
     private readonly string _projectRoot;
     private readonly string _specDocumentsDirectory;

@@ -215,7 +215,7 @@ internal static class CardSummaryMarkdown
         }
     }
 
-    private static void AppendInline(Inline inline, InlineCollection inlines, ref int remaining)
+    private static void AppendInline(Markdig.Syntax.Inlines.Inline inline, InlineCollection inlines, ref int remaining)
     {
         switch (inline)
         {

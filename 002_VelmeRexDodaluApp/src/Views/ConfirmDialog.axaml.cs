@@ -17,7 +17,7 @@ public sealed record ColumnLiveEditPatch(string Title, string BackgroundColor, i
 /// </summary>
 public sealed record ConfirmDialogResult(bool Confirmed, bool OptionChecked);
 
-public sealed class ConfirmDialog : Window
+public sealed partial class ConfirmDialog : Window
 {
     private readonly Border _dialogRoot;
     private readonly TextBlock _messageText;

@@ -10,8 +10,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using VelmeRex.Dodalu.Core.Models;
-using VelmeRex.Dodalu.Core.Services;
-using VelmeRex.Dodalu.App.Infrastructure;
 
 namespace VelmeRex.Dodalu.App.Views;
 

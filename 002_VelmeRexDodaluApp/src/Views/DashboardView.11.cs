@@ -18,7 +18,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using VelmeRex.Dodalu.App.Services;
-using VelmeRex.Dodalu.App.ViewModels;
 using VelmeRex.Dodalu.Core;
 using VelmeRex.Dodalu.Core.Models;
 

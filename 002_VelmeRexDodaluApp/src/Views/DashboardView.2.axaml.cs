@@ -13,7 +13,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using VelmeRex.Dodalu.App.Services;
-using Tag = VelmeRex.Dodalu.Core.TagDefinition;
 using Path = Avalonia.Controls.Shapes.Path;
 using VelmeRex.Dodalu.Core;
 using VelmeRex.Dodalu.Core.Models;

@@ -6,14 +6,10 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using VelmeRex.Dodalu.App.Dialogs;
 using VelmeRex.Dodalu.App.Services;
 using VelmeRex.Dodalu.Core;
 using VelmeRex.Dodalu.Core.Models;
 using VelmeRex.MetalOculus;
-using VelmeRex.MetalOculus.Actions;
-using VelmeRex.MetalOculus.Controls;
-using CoreDataHelpers = VelmeRex.Dodalu.Core.DataHelpers;
 
 namespace VelmeRex.Dodalu.App.Views;
 

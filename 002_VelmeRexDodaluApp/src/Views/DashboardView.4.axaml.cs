@@ -11,11 +11,9 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
-using VelmeRex.Dodalu.App.ViewModels;
 using VelmeRex.Dodalu.Core;
 using VelmeRex.MetalOculus.Avalonia;
 using VelmeRex.Dodalu.Core.Models;
-using VelmeRex.Dodalu.App.Windows;
 
 namespace VelmeRex.Dodalu.App.Views;
 

@@ -10,12 +10,9 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
-using VelmeRex.MetalCore;
 using VelmeRex.Dodalu.App.Services;
 using VelmeRex.Dodalu.Core;
-using VelmeRex.Dodalu.Core.Integrations;
 using VelmeRex.Dodalu.Core.Models;
-using VelmeRex.Dodalu.Core.Services;
 namespace VelmeRex.Dodalu.App.Views;
 
 public sealed partial class DashboardView : UserControl

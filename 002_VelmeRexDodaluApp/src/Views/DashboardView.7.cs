@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using VelmeRex.MetalOculus.Avalonia.Serializable;
 using MarkView.Avalonia;
-using VelmeRex.Dodalu.App.Markdown;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -16,7 +14,6 @@ using VelmeRex.MetalChain;
 using Markdig;
 using Markdig.Extensions.Emoji;
 using VelmeRex.Dodalu.App.Services;
-using VelmeRex.Dodalu.App.Theming;
 using VelmeRex.Dodalu.Core.Models;
 using System.Collections.Generic;
 

@@ -11,8 +11,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using VelmeRex.MetalCore;
-using VelmeRex.Dodalu.App.Markup;
 using VelmeRex.Dodalu.Core.Models;
 using VelmeRex.Dodalu.App.Services;
 using VelmeRex.MetalOculus.Avalonia;

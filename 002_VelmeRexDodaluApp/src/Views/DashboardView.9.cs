@@ -9,7 +9,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Markdig;
-using VelmeRex.Dodalu.App.Helpers;
 using VelmeRex.Dodalu.App.Services;
 using VelmeRex.Dodalu.Core;
 using VelmeRex.Dodalu.Core.Models;

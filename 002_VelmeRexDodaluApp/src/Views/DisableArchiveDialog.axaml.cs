@@ -10,7 +10,7 @@ using VelmeRex.Dodalu.Core.Models;
 
 namespace VelmeRex.Dodalu.App.Views;
 
-public sealed class DisableArchiveDialog : Window
+public sealed partial class DisableArchiveDialog : Window
 {
     private readonly Border _dialogRoot;
     private readonly TextBlock _messageText;
@@ -132,3 +132,9 @@ public sealed class DisableArchiveDialog : Window
 public sealed record DisableArchiveResult(
     DisableArchiveDisposition Disposition,
     string? TargetStageId);
+
+public enum DisableArchiveDisposition
+{
+    DeleteForever,
+    MoveToColumn
+}

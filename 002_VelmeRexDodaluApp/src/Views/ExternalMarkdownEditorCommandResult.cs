@@ -26,3 +26,10 @@ public sealed record ExternalMarkdownEditorCommandResult(
         document,
         errorMessage);
 }
+
+public enum ExternalMarkdownEditorCommandOutcome
+{
+    Opened,
+    NoDocument,
+    Failed
+}

@@ -23,9 +23,7 @@ using VelmeRex.Dodalu.App.Services;
 using VelmeRex.Dodalu.App.Services.Licensing;
 using VelmeRex.Dodalu.Core;
 using VelmeRex.Dodalu.Core.Models;
-using VelmeRex.Dodalu.Core.Services;
 using Velopack;
-using VelopackUpdateSources = VelmeRex.Dodalu.App.Services.UpdateSources;
 
 namespace VelmeRex.Dodalu.App.Views;
 

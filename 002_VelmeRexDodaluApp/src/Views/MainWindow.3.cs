@@ -12,7 +12,6 @@ using Avalonia.Threading;
 using MarkView.Avalonia;
 using VelmeRex.Dodalu.App.Models;
 using VelmeRex.Dodalu.App.Services;
-using VelmeRex.Dodalu.App.Theme;
 using VelmeRex.Dodalu.Core;
 using VelmeRex.Dodalu.Core.Models;
 

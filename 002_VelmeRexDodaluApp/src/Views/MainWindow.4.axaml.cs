@@ -10,10 +10,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using VelmeRex.Dodalu.App.Services.Abstractions;
-using VelmeRex.Dodalu.Core.Services.Abstractions;
 using MarkView.Avalonia;
-using VelmeRex.Dodalu.Core.ViewModels;
 
 namespace VelmeRex.Dodalu.App.Views;
 

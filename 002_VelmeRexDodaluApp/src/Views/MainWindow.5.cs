@@ -10,8 +10,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using MarkView.Avalonia;
-using VelmeRex.Dodalu.App.Images;
-using VelmeRex.Dodalu.App.Infrastructure;
 using VelmeRex.Dodalu.App.Services;
 using VelmeRex.Dodalu.Core;
 using VelmeRex.Dodalu.Core.Commands;
@@ -749,7 +747,7 @@ public sealed partial class MainWindow : Window
                     return false;
                 }
 
-                if (choice.Disposition == DisableArchiveCardDisposition.MoveToStage)
+                if (choice.Disposition == DisableArchiveDisposition.MoveToColumn)
                 {
                     // Moving without a target stage cancels the feature change.
                     if (string.IsNullOrWhiteSpace(choice.TargetStageId))

@@ -7,11 +7,8 @@ using Avalonia.Threading;
 using MarkView.Avalonia;
 using VelmeRex.Dodalu.App.Models;
 using VelmeRex.Dodalu.App.Services;
-using VelmeRex.Dodalu.Core.Caches;
 using VelmeRex.Dodalu.Core.Commands;
 using VelmeRex.Dodalu.Core.Models;
-using VelmeRex.Dodalu.Core.Queries;
-using VelmeRex.Dodalu.Core.Services;
 
 namespace VelmeRex.Dodalu.App.Views;
 

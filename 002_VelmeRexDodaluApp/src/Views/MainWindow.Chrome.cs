@@ -14,17 +14,9 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using VelmeRex.Dodalu.App.Models;
 using VelmeRex.Dodalu.App.Services;
-using VelmeRex.Dodalu.App.ViewModels;
-using VelmeRex.Dodalu.App.Views.Cards;
-using VelmeRex.Dodalu.App.Views.Dialogs;
 using VelmeRex.Dodalu.Core;
 using VelmeRex.Dodalu.Core.Models;
-using VelmeRex.Dodalu.Core.Paths;
-using VelmeRex.Dodalu.Core.Services;
-using VelmeRex.Dodalu.Core.Stats;
 using VelmeRex.MetalOculus.Avalonia;
-using VelmeRex.MetalOculus.Avalonia.Controls.ColorManagement;
-using static VelmeRex.Dodalu.App.Services.DodaluChrome;
 
 namespace VelmeRex.Dodalu.App.Views;
 

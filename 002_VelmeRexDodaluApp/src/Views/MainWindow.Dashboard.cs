@@ -3,7 +3,6 @@ using VelmeRex.Dodalu.App.Models;
 using VelmeRex.Dodalu.App.Services;
 using VelmeRex.Dodalu.Core;
 using VelmeRex.Dodalu.Core.Models;
-using VelmeRex.Dodalu.Core.Projects;
 using VelmeRex.Dodalu.Core.Commands;
 using VelmeRex.MetalChain;
 using VelmeRex.MetalOculus.Avalonia;

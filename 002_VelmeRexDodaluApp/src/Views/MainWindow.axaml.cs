@@ -20,14 +20,12 @@ using Avalonia.Threading;
 using AvaloniaEdit;
 using VelmeRex.Dodalu.App.Models;
 using VelmeRex.Dodalu.App.Services;
-using VelmeRex.Dodalu.App.ViewModels;
 using VelmeRex.Dodalu.Core;
 using VelmeRex.Dodalu.Core.Models;
 using VelmeRex.Dodalu.Mcp;
 using VelmeRex.MetalChain;
 using VelmeRex.MetalOculus.Avalonia;
 using VelmeRex.Dodalu.App.Services.Licensing;
-using VelmeRex.Dodalu.App.Services.McpRepair;
 using VelmeRex.Dodalu.App.Services.Shell;
 using VelmeRex.Dodalu.App.Services.Updates;
 

@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using VelmeRex.Dodalu.Core.Models;
-using VelmeRex.Dodalu.Core.Services;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Shapes = Avalonia.Controls.Shapes;
@@ -20,46 +19,6 @@ namespace VelmeRex.Dodalu.App.Views;
 
 public sealed partial class NewBoardWizardDialog : Window
 {
-    private async Task RefreshStructurePreviewAsync()
-    {
-        TemplateListItem? item = _structureList.SelectedItem as TemplateListItem;
-        DodaluContent? content = null;
-        try
-        {
-            if (item?.Info is { } structureInfo)
-            {
-                content = await LoadStructureContentAsync(structureInfo);
-            }
-            else
-            {
-                // With nothing selected, the default board is shown, or an empty one if no default
-                // is produced.
-                content = DodaluContent.CreateDefault("preview")
-                          ?? DodaluContent.CreateEmpty();
-            }
-        }
-        catch
-        {
-            content = DodaluContent.CreateEmpty();
-        }
-
-        // Content is null only when the template yields none; the previous preview then stays on
-        // screen.
-        if (content is null)
-        {
-            return;
-        }
-
-        IReadOnlyDictionary<string, string>? tagColors = null;
-        if (item?.Info is { } info)
-        {
-            (_, _, BoardTemplateMetadata? metadata) = await _templates.LoadAsync(info.Id);
-            tagColors = metadata?.TagColors;
-        }
-
-        RenderStructurePreview(content, tagColors);
-    }
-
     private void RenderStructurePreview(DodaluContent content, IReadOnlyDictionary<string, string>? tagColors)
     {
         _structurePreviewHost.Children.Clear();

@@ -153,3 +153,16 @@ public sealed class NewBoardWizardResult
         ExistingRoot = root
     };
 }
+
+public enum NewBoardWizardOutcome
+{
+    Create,
+    OpenExisting
+}
+
+public enum NewBoardWizardDestination
+{
+    Quick,
+    NewFolder,
+    ExistingFolder
+}

@@ -26,3 +26,11 @@ public sealed record DashboardCardCommandResult(
     public static DashboardCardCommandResult Failed(string title, string message) =>
         new(DashboardCardCommandOutcome.Failed, null!, title, message);
 }
+
+public enum DashboardCardCommandOutcome
+{
+    Applied,
+    Refreshed,
+    NoChange,
+    Failed
+}

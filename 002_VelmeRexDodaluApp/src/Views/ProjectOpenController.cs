@@ -101,3 +101,11 @@ public sealed record ProjectOpenCommandResult(
         return new ProjectOpenCommandResult(projectRoot, ProjectOpenCommandOutcome.Failed, null, errorMessage);
     }
 }
+
+public enum ProjectOpenCommandOutcome
+{
+    Opened,
+    Cancelled,
+    MissingRecent,
+    Failed
+}

@@ -11,7 +11,7 @@ using VelmeRex.Dodalu.App.Models;
 
 namespace VelmeRex.Dodalu.App.Views;
 
-public sealed class RemoveColumnDialog : Window
+public sealed partial class RemoveColumnDialog : Window
 {
     private readonly Border _dialogRoot;
     private readonly TextBlock _messageText;
@@ -146,3 +146,10 @@ public sealed class RemoveColumnDialog : Window
 public sealed record RemoveColumnResult(
     RemoveColumnDisposition Disposition,
     string? TargetStageId);
+
+public enum RemoveColumnDisposition
+{
+    MoveCards,
+    ArchiveCards,
+    DeleteCards
+}

@@ -67,3 +67,10 @@ public sealed partial class SpecClearDialog : Window
         return await DialogPlacementHelper.ShowAsync<SpecClearChoice?>(dialog, owner, placement, launcher) ?? default;
     }
 }
+
+public enum SpecClearChoice
+{
+    Cancel,
+    DeleteFile,
+    Dissociate
+}

@@ -5,7 +5,7 @@ using VelmeRex.Dodalu.App.Services.Updates;
 
 namespace VelmeRex.Dodalu.App.Views;
 
-public sealed class UpdateAvailableDialog : Window
+public sealed partial class UpdateAvailableDialog : Window
 {
     /// <summary>
     /// Parameterless constructor for XAML tooling; it delegates so the buttons and message are
@@ -35,4 +35,11 @@ public sealed class UpdateAvailableDialog : Window
         // value.
         return result.GetValueOrDefault();
     }
+}
+
+public enum UpdatePromptOutcome
+{
+    UpdateNow,
+    UpdateOnExit,
+    Skip
 }

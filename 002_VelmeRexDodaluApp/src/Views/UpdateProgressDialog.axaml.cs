@@ -4,7 +4,7 @@ using Avalonia.Threading;
 
 namespace VelmeRex.Dodalu.App.Views;
 
-public sealed class UpdateProgressDialog : Window
+public sealed partial class UpdateProgressDialog : Window
 {
     private readonly TextBlock _statusText;
     private readonly TextBlock _detailText;
