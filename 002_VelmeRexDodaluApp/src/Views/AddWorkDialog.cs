@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -202,7 +203,7 @@ public sealed partial class AddWorkDialog : UserControl
         var view = new AddWorkDialog(previousRemaining, existing, isEdit);
         var session = LightDismissPopupHelper.ShowNearAsync(
             owner, launcher, view, () => view.ResolveDismiss(),
-            width: 300, height: 160);
+            minWidth: 300, minHeight: 160);
         // Until this assignment `_session` is null, so Enter or the delete button complete
         // nothing; the session must exist before focus moves into the fields.
         view._session = session;

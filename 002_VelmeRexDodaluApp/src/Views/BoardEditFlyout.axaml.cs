@@ -87,6 +87,7 @@ public sealed partial class BoardEditFlyout : UserControl
     private ToggleSwitch _changeSelectedCardColorsSwitch = null!;
     private ManageTagsDialog? _tagsEditor;
 
+#if BOARD_EDIT_FLYOUT_APPLY // A second copy of the flyout's setup (built empty, then seeded by Apply); the constructor in BoardEditFlyout.2.axaml.cs is the one built.
     public BoardEditFlyout(
         string projectRoot,
         string projectId,
@@ -387,4 +388,5 @@ public sealed partial class BoardEditFlyout : UserControl
         // The returned task is discarded, so this handler does not wait for the change to finish.
         _ = _useSharedLookChangedAsync(_useSharedLookSwitch.IsChecked == true);
     }
+#endif
 }

@@ -341,7 +341,7 @@ public sealed partial class BoardEditFlyout : UserControl
                 "Could not set wallpaper",
                 ex.Message,
                 "OK",
-                placementMode: DialogPlacementMode.NearLauncher);
+                placement: DialogPlacementMode.NearLauncher);
         }
     }
 
@@ -388,7 +388,7 @@ public sealed partial class BoardEditFlyout : UserControl
                 "Could not set wallpaper",
                 ex.Message,
                 "OK",
-                placementMode: DialogPlacementMode.NearLauncher);
+                placement: DialogPlacementMode.NearLauncher);
         }
     }
 
@@ -423,7 +423,7 @@ public sealed partial class BoardEditFlyout : UserControl
                     "Could not clear wallpaper",
                     ex.Message,
                     "OK",
-                    placementMode: DialogPlacementMode.NearLauncher);
+                    placement: DialogPlacementMode.NearLauncher);
             }
         }
     }
@@ -485,7 +485,7 @@ public sealed partial class BoardEditFlyout : UserControl
                 "Could not set wallpaper",
                 ex.Message,
                 "OK",
-                placementMode: DialogPlacementMode.NearLauncher);
+                placement: DialogPlacementMode.NearLauncher);
         }
     }
 
@@ -572,7 +572,7 @@ public sealed partial class BoardEditFlyout : UserControl
                     "Could not save board settings",
                     ex.Message,
                     "OK",
-                    placementMode: DialogPlacementMode.NearLauncher);
+                    placement: DialogPlacementMode.NearLauncher);
             }
         }
         finally

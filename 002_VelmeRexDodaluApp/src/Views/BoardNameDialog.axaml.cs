@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
+using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
 
@@ -70,7 +71,7 @@ public sealed partial class BoardNameDialog : UserControl
     public static async Task<string?> ShowAsync(Window owner, Control launcher)
     {
         var dialog = new BoardNameDialog();
-        var session = LightDismissPopupHelper.ShowNearAsync<string>(owner, launcher, dialog, null, 360, 160);
+        var session = LightDismissPopupHelper.ShowNearAsync<string>(owner, launcher, dialog, dismissResult: null, 360, 160);
         dialog._session = session;
         // Queued on the dispatcher instead of run inline, so focus and select-all happen after the
         // dialog has been passed to the popup.

@@ -110,7 +110,7 @@ public sealed partial class BucketCreateDialog : UserControl
 
         // Completing with true ends the session as archive or delete, and ShowLiveAsync then skips
         // the flush.
-        _deleteButton.Click += (_, _) => _session?.Complete(deleted: true);
+        _deleteButton.Click += (_, _) => _session?.Complete(true);
         _titleBox.TextChanged += (_, _) => SchedulePersist();
 
         _titleBox.KeyDown += (_, args) =>
@@ -120,7 +120,7 @@ public sealed partial class BucketCreateDialog : UserControl
 
             args.Handled = true;
             // Enter closes the editor as a normal close, so the final flush saves the title.
-            _session?.Complete(deleted: false);
+            _session?.Complete(false);
         };
 
         // Brushes are built from the theme at creation time, so chips and colours are rebuilt when
@@ -208,7 +208,7 @@ public sealed partial class BucketCreateDialog : UserControl
 
         var chip = CreateTagChipButton(
             content,
-            BoardColorPalette.BrushOrFallback(tag.Color, fallbackHex: "#64b5f6"),
+            BoardColorPalette.BrushOrFallback(tag.Color, fallback: "#64b5f6"),
             Brushes.Transparent,
             new Thickness(0),
             new Thickness(8, 2, 6, 2),
@@ -385,7 +385,7 @@ public sealed partial class BucketCreateDialog : UserControl
         };
 
         // When the picker closes, the field is cleared and focus returns to the add chip.
-        _addTagPopup = LightDismissPopupHelper.ShowNear(owner, launcher, picker, width: 220, height: 80,
+        _addTagPopup = LightDismissPopupHelper.ShowNear(owner, launcher, picker, minWidth: 220, minHeight: 80,
             () =>
             {
                 _addTagPopup = null;
@@ -455,7 +455,7 @@ public sealed partial class BucketCreateDialog : UserControl
                 Foreground = BoardColorPalette.ContrastingInk(tag.Color, "#64b5f6"),
                 VerticalAlignment = VerticalAlignment.Center
             },
-            BoardColorPalette.BrushOrFallback(tag.Color, fallbackHex: "#64b5f6"),
+            BoardColorPalette.BrushOrFallback(tag.Color, fallback: "#64b5f6"),
             Brushes.Transparent,
             new Thickness(0),
             new Thickness(10, 4),
@@ -668,7 +668,7 @@ public sealed partial class BucketCreateDialog : UserControl
         var dialog = new BucketCreateDialog(title, selectedTagIds, availableTags, allowDelete, useCardArchive,
             persistAsync, manageTagsAsync, stages, selectedStageId);
         var session = LightDismissPopupHelper.ShowNearAsync<bool>(
-            owner, launcher, dialog, initialResult: false, width: 360, height: 160);
+            owner, launcher, dialog, dismissResult: false, minWidth: 360, minHeight: 160);
         // The session is set after construction, so the Enter and delete handlers do nothing until
         // the popup is shown.
         dialog._session = session;

@@ -649,7 +649,7 @@ public sealed partial class CardEditDialog : UserControl
                 _addTagPopup = null;
                 FocusAddTagChip();
             },
-            returnFocusToLauncher: true);
+            isLightDismissEnabled: true);
         // Focus waits for the popup to be shown. The first tag chip is preferred, and the gear is
         // used when there are no tags.
         Dispatcher.UIThread.Post(() =>
@@ -810,7 +810,7 @@ public sealed partial class CardEditDialog : UserControl
             var markdown = CardDocumentService.BuildInitialSpecMarkdown(
                 title,
                 summary,
-                frontMatter: null);
+                fallbackTitle: null);
             await File.WriteAllTextAsync(absolute, markdown, Encoding.UTF8);
         }
 
@@ -1730,8 +1730,8 @@ public sealed partial class CardEditDialog : UserControl
             setAttachmentShowOnFaceAsync,
             confirmAttachmentCopyAsync,
             reorderAttachmentsAsync);
-        // The width cap follows the two-column layout chosen in the constructor when effort is on.
-        var session = LightDismissPopupHelper.ShowNearAsync<bool>(owner, launcher, dialog, maxWidth: useEffort ? 720 : 420);
+        // The minimum width follows the two-column layout chosen in the constructor when effort is on.
+        var session = LightDismissPopupHelper.ShowNearAsync<bool>(owner, launcher, dialog, false, minWidth: useEffort ? 720 : 420);
         // The session is set after construction, so every handler reaches it through ?. and does
         // nothing until it exists.
         dialog._session = session;

@@ -349,7 +349,7 @@ public sealed partial class ColorSwatchPicker : UserControl
                 preview?.Invoke(hex);
             });
 
-            var session = LightDismissPopupHelper.ShowNearAsync<bool>(owner, this, dialog, initialValue: true, margin: 360, dragRegionHeight: 360);
+            var session = LightDismissPopupHelper.ShowNearAsync<bool>(owner, this, dialog, dismissResult: true, minWidth: 360, minHeight: 360);
             _customColorSession = session;
             // A grid swatch picked while the dialog is open has already set SelectedColor. The
             // session is closed without committing the dialog's own preview over that pick.
@@ -428,7 +428,7 @@ public sealed partial class ColorSwatchPicker : UserControl
             Child = picker
         };
 
-        var session = LightDismissPopupHelper.ShowNearAsync<bool>(owner, launcher, surface, initialValue: false, margin: 320, dragRegionHeight: 80);
+        var session = LightDismissPopupHelper.ShowNearAsync<bool>(owner, launcher, surface, dismissResult: false, minWidth: 320, minHeight: 80);
         onSessionOpened?.Invoke(session);
         void OnSelectedColorChanged(object? sender, string color)
         {

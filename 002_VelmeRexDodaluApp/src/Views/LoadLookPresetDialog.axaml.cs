@@ -142,7 +142,7 @@ public sealed partial class LoadLookPresetDialog : UserControl
             };
         }
 
-        var session = LightDismissPopupHelper.ShowNearAsync<BoardTemplateInfo>(owner, null, dialog, null, 560, 380);
+        var session = LightDismissPopupHelper.ShowNearAsync<BoardTemplateInfo>(owner, null, dialog, dismissResult: null, 560, 380);
         dialog._session = session;
         dialog._lookList.Focus();
         _ = dialog.RefreshLookPreviewAsync();

@@ -389,19 +389,19 @@ public sealed partial class MainWindow : Window {
             async () => await RefreshBoardAfterFeaturesChangeAsync(projectRoot),
             useShared,
             async use => await _projects.SetUseSharedLookAsync(projectRoot, use),
-            canMoveToFolder: !ProjectPathDisplay.IsAppDataBoard(projectRoot),
-            moveToFolder: async () => await MoveQuickBoardToFolderAsync(projectRoot),
-            canPurgeBoard: ProjectPathDisplay.IsAppDataBoard(projectRoot),
+            showSharedLook: !ProjectPathDisplay.IsAppDataBoard(projectRoot),
+            moveToFolderAsync: async () => await MoveQuickBoardToFolderAsync(projectRoot),
+            showMoveToFolder: ProjectPathDisplay.IsAppDataBoard(projectRoot),
             effortSuffix: state.EffortSuffix,
             saveAsTemplateAsync: async launcher => await SaveBoardAsTemplateAsync(projectRoot, launcher),
             loadLookPresetAsync: async launcher => await LoadLookPresetAsync(projectRoot, launcher),
             tags: state.Tags,
-            tagUsage: state.Cards
+            tagUsageById: state.Cards
                 .SelectMany(card => card.Tags ?? new List<string>())
                 .Where(tagId => !string.IsNullOrWhiteSpace(tagId))
                 .GroupBy(tagId => tagId, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.Count(), StringComparer.OrdinalIgnoreCase),
-            saveTagsAsync: async catalog => {
+            persistTagsAsync: async catalog => {
                 var root = projectRoot;
                 await ApplyDashboardCardCommandResultAsync(
                     root,

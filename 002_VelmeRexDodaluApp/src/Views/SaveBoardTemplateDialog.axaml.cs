@@ -97,7 +97,7 @@ public sealed partial class SaveBoardTemplateDialog : UserControl
             owner,
             launcher,
             dialog,
-            null,
+            dismissResult: null,
             400,
             220);
         // The session is assigned only after the popup is shown; until then Save and Cancel are

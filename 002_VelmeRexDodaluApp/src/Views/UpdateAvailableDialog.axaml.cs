@@ -19,12 +19,12 @@ public sealed partial class UpdateAvailableDialog : Window
     public UpdateAvailableDialog(AppUpdateInfo update)
     {
         AvaloniaXamlLoader.Load(this);
-        FindControl<TextBlock>("MessageText")!.Text =
+        this.FindControl<TextBlock>("MessageText")!.Text =
             $"Dodalu {update.Version} is available (you have an older build).";
 
-        FindControl<Button>("SkipButton")!.Click += (_, _) => Close(UpdatePromptOutcome.Skip);
-        FindControl<Button>("ExitButton")!.Click += (_, _) => Close(UpdatePromptOutcome.UpdateOnExit);
-        FindControl<Button>("UpdateButton")!.Click += (_, _) => Close(UpdatePromptOutcome.UpdateNow);
+        this.FindControl<Button>("SkipButton")!.Click += (_, _) => Close(UpdatePromptOutcome.Skip);
+        this.FindControl<Button>("ExitButton")!.Click += (_, _) => Close(UpdatePromptOutcome.UpdateOnExit);
+        this.FindControl<Button>("UpdateButton")!.Click += (_, _) => Close(UpdatePromptOutcome.UpdateNow);
     }
 
     public static async Task<UpdatePromptOutcome> ShowAsync(Window owner, AppUpdateInfo update)

@@ -13,9 +13,9 @@ public sealed partial class UpdateProgressDialog : Window
     public UpdateProgressDialog()
     {
         AvaloniaXamlLoader.Load(this);
-        _statusText = FindControl<TextBlock>("StatusText")!;
-        _detailText = FindControl<TextBlock>("DetailText")!;
-        _progressBar = FindControl<ProgressBar>("ProgressBar")!;
+        _statusText = this.FindControl<TextBlock>("StatusText")!;
+        _detailText = this.FindControl<TextBlock>("DetailText")!;
+        _progressBar = this.FindControl<ProgressBar>("ProgressBar")!;
 
         // Closing is cancelled until AllowClose is set, so the user cannot dismiss the dialog
         // while update work runs.
