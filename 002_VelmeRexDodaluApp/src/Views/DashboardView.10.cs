@@ -223,11 +223,7 @@ public sealed partial class DashboardView : UserControl
                 return;
             }
 
-            var compactReference = features.UsesCompactCardReferenceClipboard;
-            // The launcher must be attached to a top level with a clipboard; the null-forgiving
-            // operators assume this.
-            await TopLevel.GetTopLevel(launcher)!.Clipboard!.SetTextAsync(
-                CardReferenceFormatter.FormatMultiple(selectedIds, compactReference));
+            await CopySelectedCardNumbersAsync(launcher, selectedIds);
         };
         menu.Items.Add(copyItem);
         AppendClipboardMenuItems(menu, selectedIds, launcher, card);
@@ -251,7 +247,7 @@ public sealed partial class DashboardView : UserControl
         {
             Header = usesArchive ? "Archive" : "Delete"
         };
-        deleteItem.Click += (_, _) => ArchiveCardsRequested?.Invoke(this, new CardArchiveRequest(selectedIds, launcher));
+        deleteItem.Click += (_, _) => DeleteVisibleCardsRequested?.Invoke(this, new DeleteVisibleCardsRequest(card.StageId, null, selectedIds, launcher));
         menu.Items.Add(deleteItem);
 
         if (_state != null && _state.Stages.Count > 0)
@@ -267,7 +263,7 @@ public sealed partial class DashboardView : UserControl
             {
                 var targetStage = stage;
                 var item = CreateColoredStageMenuItem(targetStage);
-                item.Click += (_, _) => MoveCardsToStageRequested?.Invoke(this, new CardsStageMoveRequest(selectedIds, targetStage.Id, launcher));
+                item.Click += (_, _) => MoveVisibleCardsRequested?.Invoke(this, new MoveVisibleCardsRequest(card.StageId, targetStage.Id, selectedIds));
                 moveToItem.Items.Add(item);
             }
 

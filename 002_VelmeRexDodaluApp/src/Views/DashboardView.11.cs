@@ -273,7 +273,7 @@ public sealed partial class DashboardView : UserControl
                 {
                     AdjustSelectedCardTagsRequested?.Invoke(
                         this,
-                        new SelectedCardsTagAdjustRequest(cardIds, tagItem.Id));
+                        new SelectedCardsTagAdjustRequest(cardIds, tagItem.Id, null));
                 };
 
                 addRoot.Items.Add(item);

@@ -90,8 +90,8 @@ public sealed partial class DashboardView : UserControl
         void Commit()
         {
             // Commit can be reached more than once, for example by Enter and then by LostFocus
-            // when the box leaves the tree. This flag makes ValuesChanged fire at most once per
-            // edit.
+            // when the box leaves the tree. This flag makes ColumnTitleChangedRequested fire at most
+            // once per edit.
             if (committed)
                 return;
 
@@ -102,7 +102,7 @@ public sealed partial class DashboardView : UserControl
             if (!string.Equals(newTitle, stage.Title, StringComparison.Ordinal))
             {
                 stage.Title = newTitle;
-                ValuesChanged?.Invoke(this, EventArgs.Empty);
+                ColumnTitleChangedRequested?.Invoke(this, new StageTitleChangedRequest(stage.Id, newTitle));
             }
 
             host.Content = CreateTitleDisplay(stage);
@@ -308,7 +308,7 @@ public sealed partial class DashboardView : UserControl
             Spacing = 6
         };
 
-        var identity = CreateBucketIdentityContent(bucket, includeDragGlyph: true);
+        var identity = CreateBucketIdentityContent(bucket, interactiveMeta: true);
         if (identity is not null)
         {
             content.Children.Add(identity);
@@ -363,7 +363,7 @@ public sealed partial class DashboardView : UserControl
             Spacing = 6
         };
 
-        var identity = CreateBucketIdentityContent(bucket, includeDragGlyph: false);
+        var identity = CreateBucketIdentityContent(bucket, interactiveMeta: false);
         if (identity is not null)
         {
             content.Children.Add(identity);
@@ -401,7 +401,7 @@ public sealed partial class DashboardView : UserControl
         ToolTip.SetTip(outer, "Drag to move · edit from the open bucket title below");
         ApplyCardChrome(outer, isSelected);
 
-        KeyboardFocusNavigation.MarkTarget(outer, null);
+        KeyboardFocusNavigation.MarkTarget(outer);
         outer.GotFocus += (_, _) =>
         {
             // Focusing the ghost makes it the keyboard focus card and clears any focused stage.

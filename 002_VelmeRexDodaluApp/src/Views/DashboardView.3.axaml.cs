@@ -347,7 +347,7 @@ public sealed partial class DashboardView : UserControl
     public CardClipboardPasteTarget ResolveDropTargetAt(Point point)
     {
         if (_state is null)
-            return ResolvePasteTarget(addToVisibleBucketWhenHovering: false, defaultToActiveStageWhenEmpty: false);
+            return ResolvePasteTarget(false, false);
 
         if (TryHitTaggedPasteTarget(point, out var hitTarget))
             return hitTarget;
@@ -360,7 +360,7 @@ public sealed partial class DashboardView : UserControl
             };
         }
 
-        return ResolvePasteTarget(addToVisibleBucketWhenHovering: false, defaultToActiveStageWhenEmpty: false);
+        return ResolvePasteTarget(false, false);
     }
 
     /// <summary>
@@ -432,7 +432,7 @@ public sealed partial class DashboardView : UserControl
         target.AddHandler(DragDrop.DragOverEvent, (_, e) =>
         {
             MoveDragGhost(e.GetPosition(this));
-            if (TryGetAttachmentDropCardId(target, e.DataTransfer, out _))
+            if (TryGetAttachmentDropCardId(target, e.DataTransfer, out var _))
             {
                 e.DragEffects = DragDropEffects.Copy;
                 e.Handled = true;
@@ -500,7 +500,7 @@ public sealed partial class DashboardView : UserControl
                             localCard,
                             dropStageId,
                             beforeCardId,
-                            AppendToBottom: true,
+                            InsertAtPosition: true,
                             localOrderedIds.Count > 1 ? localOrderedIds : null,
                             TargetBucketId: dropBucketId));
                     e.Handled = true;
@@ -557,7 +557,7 @@ public sealed partial class DashboardView : UserControl
                         dropped,
                         stageRoot,
                         liveBeforeCardId,
-                        AppendToBottom: true,
+                        InsertAtPosition: true,
                         orderedIds.Count > 1 ? orderedIds : null,
                         TargetBucketId: bucketRoot));
                 e.Handled = true;
@@ -602,7 +602,7 @@ public sealed partial class DashboardView : UserControl
         target.AddHandler(DragDrop.DragOverEvent, (_, e) =>
         {
             MoveDragGhost(e.GetPosition(this));
-            if (TryGetAttachmentDropCardId(target, e.DataTransfer, out _))
+            if (TryGetAttachmentDropCardId(target, e.DataTransfer, out var _))
             {
                 e.DragEffects = DragDropEffects.Copy;
                 e.Handled = true;
@@ -665,9 +665,9 @@ public sealed partial class DashboardView : UserControl
                         this,
                         new CardStageMoveRequest(
                             localCard,
-                            StageId: "",
+                            TargetStage: "",
                             beforeCardId,
-                            AppendToBottom: true,
+                            InsertAtPosition: true,
                             localOrderedIds.Count > 1 ? localOrderedIds : null,
                             TargetBucketId: parent.Id));
                     e.Handled = true;
@@ -712,9 +712,9 @@ public sealed partial class DashboardView : UserControl
                     this,
                     new CardStageMoveRequest(
                         droppedParent,
-                        StageId: "",
+                        TargetStage: "",
                         beforeCardIdParent,
-                        AppendToBottom: true,
+                        InsertAtPosition: true,
                         orderedIds.Count > 1 ? orderedIds : null,
                         TargetBucketId: parent.Id));
                 e.Handled = true;

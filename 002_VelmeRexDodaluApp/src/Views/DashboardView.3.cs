@@ -110,6 +110,11 @@ public sealed partial class DashboardView : UserControl
             args.Pointer.Capture(host);
             host.Background = new SolidColorBrush(Color.FromArgb(120, 128, 128, 128));
         };
+        host.PointerReleased += (_, args) =>
+        {
+            if (args.InitialPressMouseButton == MouseButton.Left)
+                AddColumnRequested?.Invoke(this, host);
+        };
         host.GotFocus += (_, _) =>
             host.Background = new SolidColorBrush(Color.FromArgb(120, 128, 128, 128));
         host.LostFocus += (_, _) =>
@@ -117,7 +122,7 @@ public sealed partial class DashboardView : UserControl
         // The host must be focusable for GotFocus and LostFocus to fire and for keyboard
         // navigation to land on it.
         host.Focusable = true;
-        KeyboardFocusNavigation.MarkTarget(host, () => AddStageRequested?.Invoke(this, EventArgs.Empty));
+        KeyboardFocusNavigation.MarkTarget(host, () => AddColumnRequested?.Invoke(this, host));
         return host;
     }
 
@@ -466,4 +471,285 @@ public sealed partial class DashboardView : UserControl
 
         return split;
     }
+
+    /// <summary>
+    /// Laid out like the archived column's header: a focusable title area, the stage's count and
+    /// effort bubbles, and the actions at the right, which are handed back in
+    /// <paramref name="stageClickTargets"/> for hover reveal. A left press or Enter on the title area
+    /// collapses the stage, or in edit mode starts the inline title edit. With StageTitleOnOwnRow
+    /// the title takes a row of its own above the bubbles and actions. A narrowed stage tag filter
+    /// adds its chip row below and keeps the filter button in view.
+    /// </summary>
+    private Control CreateStageHeader(
+        StageDefinition stage,
+        IReadOnlyList<CardRecord> cards,
+        IReadOnlyList<CardRecord> visibleCards,
+        out Control[] stageClickTargets)
+    {
+        var features = _state?.Features ?? BoardFeatures.CreateDefault();
+        var ink = ColumnInk(stage.BackgroundColor);
+        var header = new Grid { MinHeight = 28, ColumnDefinitions = new ColumnDefinitions("*,Auto"), RowSpacing = 6 };
+        header.Classes.Add("dodalu-column-header");
+
+        var titleHost = new ContentControl
+        {
+            Content = CreateTitleDisplay(stage),
+            Tag = stage.Id,
+            VerticalAlignment = VerticalAlignment.Center,
+            HorizontalAlignment = features.CentersStageTitles ? HorizontalAlignment.Center : HorizontalAlignment.Left,
+        };
+        titleHost.Classes.Add("dodalu-stage-title-host");
+
+        var metrics = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
+        if (features.ShowsStageCardCounts)
+        {
+            var visibleCount = CountWorkCardsInStageList(visibleCards);
+            var totalCount = CountWorkCardsInStageList(cards);
+            var countBubble = CreateCardCountBubble(visibleCount);
+            // The same wording as the collapsed strip's tooltip.
+            ToolTip.SetTip(countBubble, visibleCount == totalCount ? $"{totalCount} work cards" : $"{visibleCount} of {totalCount} work cards");
+            metrics.Children.Add(countBubble);
+        }
+        AppendStageEffortBubbles(metrics, stage, false);
+
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
+        var hoverActions = new List<Control>();
+        Control? filterChips = null;
+        if (_isBoardEditing)
+        {
+            var editButton = CreateIconButton(EditIconPath, "Edit stage", 28, ink);
+            editButton.Click += (_, args) =>
+            {
+                UpdateColumnRequested?.Invoke(this, new ColumnEditLaunchRequest(stage, header));
+                args.Handled = true;
+            };
+            actions.Children.Add(editButton);
+        }
+        else
+        {
+            if (features.ShowsTagFilters && _state is not null)
+            {
+                var columnTags = CollectColumnTags(cards, _state.Tags);
+                var columnTagIds = columnTags.Select(tag => tag.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                var hasUntagged = cards.Any(IsUntaggedCard);
+                // Offered only when the filter would have at least one entry, as in the column menu.
+                if (columnTags.Count > 0 || hasUntagged)
+                {
+                    var filterButton = CreateIconButton(TagIconPath, "Filter by tag", 28, ink);
+                    filterButton.Click += (_, args) =>
+                    {
+                        var filter = GetOrCreateStageTagFilter(stage.Id, columnTags, hasUntagged);
+                        ShowTagFilterPopup(filterButton, filter, columnTags, hasUntagged, () =>
+                        {
+                            if (ShouldPersistStageFilter(filter, columnTagIds, hasUntagged))
+                                _stageTagFilters[stage.Id] = filter;
+                            else
+                                _stageTagFilters.Remove(stage.Id);
+                            // The board is rebuilt once the popup closes, so the launcher stays put
+                            // while it is open.
+                            _tagFilterRenderPending = true;
+                        });
+                        args.Handled = true;
+                    };
+                    actions.Children.Add(filterButton);
+                    if (!IsTagFilterNarrowed(stage.Id, columnTagIds, hasUntagged))
+                        hoverActions.Add(filterButton);
+                    filterChips = CreateStageFilterChips(stage.Id, columnTags, hasUntagged);
+                }
+            }
+
+            if (features.UsesColumnHeaderCardOps && visibleCards.Count > 0)
+            {
+                if (GetMoveAllTargetStages(stage.Id).Count > 0)
+                {
+                    var moveAllButton = CreateIconButton(MoveAllIconPath, "Move all visible cards", 28, ink);
+                    moveAllButton.Click += (_, args) =>
+                    {
+                        ShowMoveAllFlyout(moveAllButton, stage.Id);
+                        args.Handled = true;
+                    };
+                    actions.Children.Add(moveAllButton);
+                    hoverActions.Add(moveAllButton);
+                }
+
+                var deleteAllButton = CreateIconButton(
+                    DeleteAllIconPath,
+                    features.UsesCardArchive ? "Archive all visible cards" : "Delete all visible cards",
+                    28,
+                    ink);
+                deleteAllButton.Click += (_, args) =>
+                {
+                    RequestDeleteVisibleCards(stage, deleteAllButton);
+                    args.Handled = true;
+                };
+                actions.Children.Add(deleteAllButton);
+                hoverActions.Add(deleteAllButton);
+            }
+        }
+
+        var titleArea = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("Auto,*"),
+            ColumnSpacing = 8,
+            Background = Brushes.Transparent,
+            VerticalAlignment = VerticalAlignment.Center,
+            Cursor = new Cursor(_isBoardEditing ? StandardCursorType.Ibeam : StandardCursorType.Hand),
+            Tag = stage.Id,
+        };
+        ToolTip.SetTip(titleArea, _isBoardEditing ? "Rename stage" : "Collapse stage");
+        void Activate()
+        {
+            if (_isBoardEditing)
+                BeginInlineTitleEdit(stage, titleHost);
+            else
+                ToggleStageCollapsed(stage.Id);
+        }
+        titleArea.PointerPressed += (_, args) =>
+        {
+            // Only the left button acts; other buttons bubble on to the column's context menu.
+            if (!args.GetCurrentPoint(titleArea).Properties.IsLeftButtonPressed)
+                return;
+            Activate();
+            args.Handled = true;
+        };
+        WireStageKeyboardTarget(titleArea, stage.Id, Activate);
+
+        var row = 0;
+        if (features.PutsStageTitleOnOwnRow)
+        {
+            titleArea.Children.Add(titleHost.WithGridColumn(1));
+            Grid.SetColumnSpan(titleArea, 2);
+            header.Children.Add(titleArea);
+            header.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            header.Children.Add(metrics.WithGridRow(1));
+            header.Children.Add(actions.WithGridPosition(1, 1));
+            row = 1;
+        }
+        else
+        {
+            titleArea.Children.Add(metrics);
+            titleArea.Children.Add(titleHost.WithGridColumn(1));
+            header.Children.Add(titleArea);
+            header.Children.Add(actions.WithGridColumn(1));
+        }
+        header.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+
+        if (filterChips is not null)
+        {
+            Grid.SetColumnSpan(filterChips, 2);
+            header.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            header.Children.Add(filterChips.WithGridRow(row + 1));
+        }
+
+        stageClickTargets = [.. hoverActions];
+        return header;
+    }
+
+    /// <summary>
+    /// The edit-mode row above a column: a grip that drags the whole column face (dropped on
+    /// another column it reorders the stages) between buttons that move the stage one place left
+    /// or right.
+    /// </summary>
+    private Control CreateColumnDragHandle(StageDefinition stage, Control column)
+    {
+        var ink = ColumnInk(stage.BackgroundColor);
+        var moveLeft = CreateIconButton(ChevronLeftIconPath, "Move stage left", 28, ink);
+        moveLeft.Click += (_, args) =>
+        {
+            MoveColumnLeftRequested?.Invoke(this, stage.Id);
+            args.Handled = true;
+        };
+        var moveRight = CreateIconButton(ChevronRightIconPath, "Move stage right", 28, ink);
+        moveRight.Click += (_, args) =>
+        {
+            MoveColumnRightRequested?.Invoke(this, stage.Id);
+            args.Handled = true;
+        };
+
+        var grip = new Border
+        {
+            Height = 28,
+            Background = Brushes.Transparent,
+            Cursor = new Cursor(StandardCursorType.SizeAll),
+            Child = new PathIcon
+            {
+                Data = Geometry.Parse(GripBarIconPath),
+                Width = 20,
+                Height = 12,
+                Foreground = ColumnMutedInk(stage.BackgroundColor),
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
+            },
+        };
+        ToolTip.SetTip(grip, "Drag to reorder stages");
+        WireDragSource(grip, ColumnDragPrefix + stage.Id, column);
+
+        var handle = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 4 };
+        handle.Children.Add(moveLeft);
+        handle.Children.Add(grip.WithGridColumn(1));
+        handle.Children.Add(moveRight.WithGridColumn(2));
+        return handle;
+    }
+
+    /// <summary>
+    /// A dashed "+ label" tile that ends a card list. A left click, Enter or Space calls
+    /// <paramref name="activate"/> with the tile as launcher. Its "dodalu-ghost-add" class makes it
+    /// the last Tab stop of its column.
+    /// </summary>
+    private Control CreateGhostAddCard(string label, Action<Control> activate)
+    {
+        var ink = MutedBrush();
+        var ghost = new Border
+        {
+            MinHeight = 36,
+            Background = Brushes.Transparent,
+            CornerRadius = new CornerRadius(8),
+            Cursor = new Cursor(StandardCursorType.Hand),
+            Child = new Panel
+            {
+                Children =
+                {
+                    new Rectangle
+                    {
+                        Stroke = ink,
+                        StrokeThickness = 1,
+                        StrokeDashArray = new AvaloniaList<double> { 4, 3 },
+                        RadiusX = 8,
+                        RadiusY = 8,
+                        IsHitTestVisible = false,
+                    },
+                    new StackPanel
+                    {
+                        Orientation = Orientation.Horizontal,
+                        Spacing = 6,
+                        Margin = new Thickness(ColumnStackSpacing, 8),
+                        HorizontalAlignment = HorizontalAlignment.Center,
+                        VerticalAlignment = VerticalAlignment.Center,
+                        Children =
+                        {
+                            new PathIcon { Data = Geometry.Parse(PlusIconPath), Width = 12, Height = 12, Foreground = ink },
+                            new TextBlock { Text = label, Foreground = ink, VerticalAlignment = VerticalAlignment.Center },
+                        },
+                    },
+                },
+            },
+        };
+        ghost.Classes.Add("dodalu-ghost-add");
+        ghost.PointerReleased += (_, args) =>
+        {
+            if (args.InitialPressMouseButton != MouseButton.Left)
+                return;
+            args.Handled = true;
+            activate(ghost);
+        };
+        KeyboardFocusNavigation.MarkTarget(ghost, () => activate(ghost));
+        return ghost;
+    }
+
+    /// <summary>
+    /// Work cards are the plain cards in the list plus the active cards inside its buckets; a
+    /// bucket itself is not counted.
+    /// </summary>
+    private int CountWorkCardsInStageList(IReadOnlyList<CardRecord> cards) =>
+        cards.Sum(card => !DodaluBoardRules.IsBucket(card) ? 1 : _state is null ? 0 : DodaluBoardRules.ActiveChildCount(_state, card.Id));
 }

@@ -111,7 +111,7 @@ public sealed partial class DashboardView : UserControl
         if (!showsNumber && tagRow is null && effortPair is null)
             return null;
 
-        Control? metaRow = CreateCardMetaRow(bucket, showsNumber, effortPair, tagRow);
+        Control? metaRow = CreateCardMetaRow(bucket, showsNumber, effortPair, tagRow, null);
         if (metaRow is null)
             return null;
 

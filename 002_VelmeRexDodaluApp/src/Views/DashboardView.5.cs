@@ -58,10 +58,10 @@ public sealed partial class DashboardView : UserControl
         // and rounded up to whole amounts, in place of one combined bubble.
         if (showL && showD && splitForCollapsed)
         {
-            var leftDot = CreateRoundBubble(CreateEffortAmountContent(true, EffortFormat.FormatLeftLabel(remaining, suffix, true)), elevateOnCard: false, neutralBorder: true);
+            var leftDot = CreateRoundBubble(CreateEffortAmountContent(true, EffortFormat.FormatLeftLabel(remaining, suffix, true)), elevateOnCard: false, effortBubble: true);
             ToolTip.SetTip(leftDot, "Remaining effort in this stage");
             metrics.Children.Add(leftDot);
-            var doneDot = CreateRoundBubble(CreateEffortAmountContent(false, EffortFormat.FormatDoneLabel(spent, suffix, true)), elevateOnCard: false, neutralBorder: true);
+            var doneDot = CreateRoundBubble(CreateEffortAmountContent(false, EffortFormat.FormatDoneLabel(spent, suffix, true)), elevateOnCard: false, effortBubble: true);
             ToolTip.SetTip(doneDot, "Spent effort in this stage");
             metrics.Children.Add(doneDot);
             return;
@@ -100,19 +100,19 @@ public sealed partial class DashboardView : UserControl
         {
             var pair = CreateRoundBubble(
                 CreateCombinedEffortContent(EffortFormat.FormatLeftLabel(remaining, suffix, ceilingWhole), EffortFormat.FormatDoneLabel(spent, suffix, ceilingWhole)),
-                elevateOnCard: elevateOnCard, neutralBorder: true);
+                elevateOnCard: elevateOnCard, effortBubble: true);
             ToolTip.SetTip(pair, combinedTip);
             return pair;
         }
         if (showRemaining)
         {
-            var left = CreateRoundBubble(CreateEffortAmountContent(true, EffortFormat.FormatLeftLabel(remaining, suffix, ceilingWhole)), elevateOnCard: elevateOnCard, neutralBorder: true);
+            var left = CreateRoundBubble(CreateEffortAmountContent(true, EffortFormat.FormatLeftLabel(remaining, suffix, ceilingWhole)), elevateOnCard: elevateOnCard, effortBubble: true);
             ToolTip.SetTip(left, remainingTip);
             return left;
         }
         if (showSpent)
         {
-            var done = CreateRoundBubble(CreateEffortAmountContent(false, EffortFormat.FormatDoneLabel(spent, suffix, ceilingWhole)), elevateOnCard: elevateOnCard, neutralBorder: true);
+            var done = CreateRoundBubble(CreateEffortAmountContent(false, EffortFormat.FormatDoneLabel(spent, suffix, ceilingWhole)), elevateOnCard: elevateOnCard, effortBubble: true);
             ToolTip.SetTip(done, spentTip);
             return done;
         }

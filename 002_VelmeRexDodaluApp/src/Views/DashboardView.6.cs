@@ -603,7 +603,7 @@ public sealed partial class DashboardView : UserControl
             _state.EffortSuffix,
             _state.Features.ShowsRemainingEffort,
             _state.Features.ShowsSpentEffort,
-            fillHeight: true,
+            elevateOnCard: true,
             BuildCardRemainingEffortTooltip(snapshot, _state.EffortSuffix),
             BuildCardSpentEffortTooltip(snapshot, _state.EffortSuffix),
             BuildCardCombinedEffortTooltip(snapshot, _state.EffortSuffix));

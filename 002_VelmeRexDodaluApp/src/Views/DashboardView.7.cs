@@ -495,6 +495,8 @@ public sealed partial class DashboardView : UserControl
                 ? board is not null
                 : board is null || !TagFiltersEqual(previousBoard, board);
             _boardTagFilter = board;
+            // The cards are filtered anew when the popup closes.
+            _tagFilterRenderPending = true;
 
             // Per-stage overrides are discarded only on a real change, so reopening and closing
             // without edits keeps them.

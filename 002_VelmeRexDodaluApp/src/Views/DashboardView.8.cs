@@ -236,7 +236,7 @@ public sealed partial class DashboardView : UserControl
             untaggedChip.Click += (_, _) =>
             {
                 filter.IncludeUntagged = !filter.IncludeUntagged;
-                ApplyToggleChipLook(untaggedChip, "Untagged", BoardColorPalette.ForMarker(null).Background, filter.IncludeUntagged);
+                ApplyToggleChipLook(untaggedChip, "Untagged", "#90a4ae", filter.IncludeUntagged);
                 onPersist();
             };
             chips.Children.Add(untaggedChip);
@@ -268,7 +268,7 @@ public sealed partial class DashboardView : UserControl
             foreach (var tag in availableTags)
                 filter.SelectedTagIds.Add(tag.Id);
             if (untaggedChip is not null)
-                ApplyToggleChipLook(untaggedChip, "Untagged", BoardColorPalette.ForMarker(null).Background, filter.IncludeUntagged);
+                ApplyToggleChipLook(untaggedChip, "Untagged", "#90a4ae", filter.IncludeUntagged);
             foreach (var (tagId, chip) in tagChipMap)
             {
                 if (availableTags.FirstOrDefault(tag => tag.Id == tagId) is { } tag)
@@ -281,7 +281,7 @@ public sealed partial class DashboardView : UserControl
             filter.IncludeUntagged = false;
             filter.SelectedTagIds.Clear();
             if (untaggedChip is not null)
-                ApplyToggleChipLook(untaggedChip, "Untagged", BoardColorPalette.ForMarker(null).Background, filter.IncludeUntagged);
+                ApplyToggleChipLook(untaggedChip, "Untagged", "#90a4ae", filter.IncludeUntagged);
             foreach (var (tagId, chip) in tagChipMap)
             {
                 if (availableTags.FirstOrDefault(tag => tag.Id == tagId) is { } tag)
@@ -299,6 +299,15 @@ public sealed partial class DashboardView : UserControl
             Padding = new Thickness(16),
             Child = panel
         };
+    }
+
+    /// <summary>
+    /// The board tags editor belongs to the host, so this asks for it through ManageTagsRequested.
+    /// </summary>
+    private Task ShowBoardTagsDialogAsync(Control launcher)
+    {
+        ManageTagsRequested?.Invoke(this, launcher);
+        return Task.CompletedTask;
     }
 
     private Button CreateTextActionChip(string title)

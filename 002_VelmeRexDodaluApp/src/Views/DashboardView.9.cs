@@ -156,12 +156,12 @@ public sealed partial class DashboardView : UserControl
             if (e.GetPosition(targetBorder).Y < targetBorder.Bounds.Height / 2d)
             {
                 _cardDropBeforeCardId = targetCardId;
-                ShowCardDropIndicator(targetBorder, isTop: true);
+                ShowCardDropIndicator(targetBorder, insertAbove: true);
                 return;
             }
 
             _cardDropBeforeCardId = DodaluBoardRules.FindNextCardIdInStage(_state, stageId, targetCardId);
-            ShowCardDropIndicator(targetBorder, isTop: false);
+            ShowCardDropIndicator(targetBorder, insertAbove: false);
             return;
         }
 
@@ -178,7 +178,7 @@ public sealed partial class DashboardView : UserControl
             var border = FindCardBorderById(_cardDropBeforeCardId);
             if (border is not null)
             {
-                ShowCardDropIndicator(border, isTop: true);
+                ShowCardDropIndicator(border, insertAbove: true);
                 return;
             }
         }
