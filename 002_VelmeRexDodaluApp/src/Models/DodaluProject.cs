@@ -14,6 +14,9 @@ public sealed class DodaluProject
     public string RootPath { get; set; } = "";
     public DateTimeOffset CreatedUtc { get; set; }
     public AgentClientSettings AgentClients { get; set; } = new();
+
+    /// <summary>A name as typed, trimmed; null gives "".</summary>
+    public static string NormalizeDisplayName(string? displayName) => (displayName ?? "").Trim();
 }
 
 public sealed class AgentClientSettings

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -105,6 +106,13 @@ internal static class KeyboardFocusNavigation
         // Loaded priority runs after the panel is attached and laid out; an unattached root makes
         // TryFocusInto return false.
         Dispatcher.UIThread.Post(() => TryFocusInto(root), DispatcherPriority.Loaded);
+    }
+
+    /// <summary>Focuses the box with its text selected, so typing replaces it.</summary>
+    public static void FocusAndSelectAll(this TextBox box)
+    {
+        box.Focus();
+        box.SelectAll();
     }
 
     public static bool TryFocusInto(Control root)

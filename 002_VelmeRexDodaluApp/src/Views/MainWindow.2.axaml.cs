@@ -416,7 +416,7 @@ public sealed partial class MainWindow : Window
             _licenses!,
             _updates!,
             _mcpRegistration!,
-            async () => await PromptForUpdateIfAvailableAsync(showIfCurrent: true).ConfigureAwait(true),
+            async () => await PromptForUpdateIfAvailableAsync(interactiveIfNone: true).ConfigureAwait(true),
             async mode =>
             {
                 await _appOptions.SetThemeModeAsync(mode).ConfigureAwait(true);
@@ -455,7 +455,7 @@ public sealed partial class MainWindow : Window
             _updates!,
             _mcpRegistration!,
             mode: AboutFlyoutMode.MachineAgents);
-        var popup = LightDismissPopupHelper.ShowNear(this, launcher, content, width: 400, estimatedHeight: 200);
+        var popup = LightDismissPopupHelper.ShowNear(this, launcher, content, minWidth: 400, minHeight: 200);
         _machineAgentsPopup = popup;
         popup.Closed += (_, _) =>
         {
@@ -471,7 +471,8 @@ public sealed partial class MainWindow : Window
         var created = await _dashboardController!.CreateCardAsync(
             projectRoot,
             stageId,
-            "New card").ConfigureAwait(true);
+            "New card",
+            "").ConfigureAwait(true);
         await ApplyDashboardCardCommandResultAsync(projectRoot, created).ConfigureAwait(true);
 
         // The editor opens only for a card that was actually created.
@@ -481,7 +482,7 @@ public sealed partial class MainWindow : Window
         var host = _dashboardContentHost.Content is DashboardView dashboardView
             ? await dashboardView.PrepareCardEditLauncherAsync(created.Card.Id).ConfigureAwait(true)
             : null;
-        await OpenLiveCardEditorAsync(projectRoot, created.Card, host, isNew: true).ConfigureAwait(true);
+        await OpenLiveCardEditorAsync(projectRoot, created.Card, host, createdInThisSession: true).ConfigureAwait(true);
     }
 
     private async Task CreateBucketAsync(string projectRoot, string stageId, Control launcher)

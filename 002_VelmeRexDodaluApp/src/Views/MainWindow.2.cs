@@ -97,7 +97,7 @@ public sealed partial class MainWindow : Window
         }
 
         e.Handled = true;
-        var target = dashboard.ResolvePasteTarget(clickedInsideCard: true, attachToSelectedCard: true);
+        var target = dashboard.ResolvePasteTarget(preferSelectionParent: true, allowPointerFallback: true);
         await PasteCardsFromClipboardAsync(_currentProjectRoot, target, null);
     }
 
@@ -168,8 +168,8 @@ public sealed partial class MainWindow : Window
             await ConfirmDialog.ShowMessageAsync(
                 this,
                 title: "Could not cut cards",
-                question: ex.Message,
-                confirmButtonText: "OK");
+                message: ex.Message,
+                confirmText: "OK");
         }
     }
 
@@ -193,8 +193,8 @@ public sealed partial class MainWindow : Window
             await ConfirmDialog.ShowMessageAsync(
                 this,
                 title: "Could not copy cards",
-                question: ex.Message,
-                confirmButtonText: "OK");
+                message: ex.Message,
+                confirmText: "OK");
         }
     }
 
@@ -244,8 +244,8 @@ public sealed partial class MainWindow : Window
             await ConfirmDialog.ShowMessageAsync(
                 this,
                 title: "Could not copy cards",
-                question: ex.Message,
-                confirmButtonText: "OK");
+                message: ex.Message,
+                confirmText: "OK");
         }
     }
 
@@ -270,8 +270,8 @@ public sealed partial class MainWindow : Window
                 await ConfirmDialog.ShowMessageAsync(
                     this,
                     title: "Could not paste cards",
-                    question: result.Error ?? "Paste failed.",
-                    confirmButtonText: "OK");
+                    message: result.Error ?? "Paste failed.",
+                    confirmText: "OK");
                 return;
             }
 
@@ -288,8 +288,8 @@ public sealed partial class MainWindow : Window
                 await ConfirmDialog.ShowMessageAsync(
                     this,
                     title: "Paste partially completed",
-                    question: string.Join(Environment.NewLine, result.Failures),
-                    confirmButtonText: "OK");
+                    message: string.Join(Environment.NewLine, result.Failures),
+                    confirmText: "OK");
             }
 
             // Only the board on screen is reloaded. If the destination is the current board, it is
@@ -316,8 +316,8 @@ public sealed partial class MainWindow : Window
             await ConfirmDialog.ShowMessageAsync(
                 this,
                 title: "Could not paste cards",
-                question: ex.Message,
-                confirmButtonText: "OK");
+                message: ex.Message,
+                confirmText: "OK");
         }
     }
 

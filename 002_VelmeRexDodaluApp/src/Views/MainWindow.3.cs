@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = System.IO.Path;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -303,8 +304,8 @@ public sealed partial class MainWindow : Window
             this,
             "Dodalu workspace not found",
             $"{projectRoot} does not contain a Dodalu board (dodalu.json). Add Dodalu workflow state to this folder?",
-            primaryLabel: "Add Dodalu",
-            cancelLabel: "Cancel",
+            confirmText: "Add Dodalu",
+            cancelText: "Cancel",
             placement: DialogPlacementMode.NearLauncher);
     }
 
@@ -385,8 +386,8 @@ public sealed partial class MainWindow : Window
             this,
             "Shared settings available",
             "New UI preferences are available for this board. Update this computer to match the project folder?",
-            primaryLabel: "Update",
-            cancelLabel: "Not now",
+            confirmText: "Update",
+            cancelText: "Not now",
             placement: DialogPlacementMode.NearLauncher);
 
         // "Not now" is recorded through DeclineSharedLookAsync, so a decline is stored, not just

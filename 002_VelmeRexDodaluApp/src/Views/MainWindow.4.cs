@@ -40,7 +40,7 @@ public sealed partial class MainWindow : Window {
             new DashboardActions(
                 card => OpenCardDocumentAsync(projectRoot, card),
                 (card, launcher) => EditCardAsync(projectRoot, card, launcher),
-                card => RemoveCardAsync(projectRoot, card, cleanupFolder: false),
+                card => RemoveCardAsync(projectRoot, card, skipConfirm: false),
                 card => DeleteArchivedCardAsync(projectRoot, card),
                 launcher => DeleteAllArchivedCardsAsync(projectRoot, launcher),
                 (stageTitle, cardIds, launcher) =>

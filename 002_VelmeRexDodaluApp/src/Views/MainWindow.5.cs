@@ -120,7 +120,7 @@ public sealed partial class MainWindow : Window
                     await ApplyLiveStageIfChangedAsync(projectRoot, working, patch.StageId);
                 },
                 OpenManageTagsReturningCatalogAsync,
-                allowParentStageChange: true,
+                allowDelete: true,
                 latest.Features.UsesCardArchive,
                 latest.Stages,
                 DodaluBoardRules.GetParentStageId(latest, working));
@@ -272,6 +272,15 @@ public sealed partial class MainWindow : Window
             effortData = await _mediator.Send(new GetCardEffortRequest(projectRoot, working.Id));
         }
 
+        // Opening the spec and the show-on-face, reorder and copy-confirm attachment callbacks go
+        // through the editor session.
+        var session = new CardEditorSession
+        {
+            InitialBackingDoc = initialBackingDoc,
+            Working = working,
+            Context = new CardEditContext { Card = working, Owner = this, ProjectRoot = projectRoot },
+        };
+
         bool deleted;
         try
         {
@@ -286,10 +295,10 @@ public sealed partial class MainWindow : Window
             launcher,
             async patch => await SaveLiveCardEditAsync(projectRoot, working, latest, patch),
             OpenManageTagsReturningCatalogAsync,
-            DeleteLiveDraftAttachmentFileAsync,
+            session.OpenBackingDocumentAsync,
             latest.SpecDocumentsDirectory,
             latest.SummaryDisplayLength,
-            allowParentStageChange: true,
+            allowDelete: true,
             latest.Features.UsesCardArchive,
             latest.Stages,
             DodaluBoardRules.GetParentStageId(latest, working),
@@ -299,29 +308,27 @@ public sealed partial class MainWindow : Window
             effortData?.Snapshot.InitialEstimate,
             effortData?.Entries,
             latest.Features.UsesEffort
-                ? estimate => ApplyEditEffortEstimateAsync(projectRoot, working.Id, estimate)
+                ? estimate => SetInitialEstimateAsync(projectRoot, working.Id, estimate)
                 : null,
             latest.Features.UsesEffort
-                ? result => AddEditWorkEntryAsync(projectRoot, working.Id, result)
+                ? result => AddWorkFaceEntryAsync(projectRoot, working.Id, result)
                 : null,
             latest.Features.UsesEffort
-                ? (entryId, result) => UpdateEditWorkEntryAsync(projectRoot, working.Id, entryId, result)
+                ? (entryId, result) => EditWorkFaceEntryAsync(projectRoot, working.Id, entryId, result)
                 : null,
             latest.Features.UsesEffort
-                ? entryId => DeleteEditWorkEntryAsync(projectRoot, working.Id, entryId)
+                ? entryId => DeleteWorkFaceEntryAsync(projectRoot, working.Id, entryId)
                 : null,
             initialAttachments: working.Attachments,
-            onAttachFiles: (sourcePaths, backingDoc) =>
-                AttachDroppedFilesAsync(projectRoot, sourcePaths, backingDoc),
-            onAttachClipboardImage: (pngBytes, backingDoc) =>
-                AttachClipboardImageAsync(projectRoot, pngBytes, backingDoc),
-            onDeleteAttachment: (attachmentId, deleteBackingFile) =>
-                DeleteEditAttachmentAsync(projectRoot, working.Id, attachmentId, deleteBackingFile),
-            onRenameAttachment: (attachmentId, displayName) =>
-                RenameEditAttachmentAsync(projectRoot, working.Id, attachmentId, displayName),
-            onConfirmCopySizing: (entries, owner) =>
-                EnsureAttachmentCopySizingAsync(projectRoot, entries, owner),
-            onResizeImages: RunTransientImageResizeAsync);
+            addAttachmentFilesAsync: (sourcePaths, source) =>
+                AddAttachmentsAsync(projectRoot, working.Id, sourcePaths, source),
+            addAttachmentPasteAsync: (pngBytes, extension) =>
+                AddClipboardImageAttachmentAsync(projectRoot, working.Id, pngBytes, extension),
+            removeAttachmentAsync: (relativePath, deleteBackingFile) =>
+                RemoveAttachmentAsync(projectRoot, working.Id, relativePath, deleteBackingFile),
+            setAttachmentShowOnFaceAsync: session.SetAttachmentShowOnFaceAsync,
+            confirmAttachmentCopyAsync: session.Context.ConfirmAttachmentCopyAsync,
+            reorderAttachmentsAsync: session.ReorderAttachmentsAsync);
         }
         finally
         {
@@ -514,6 +521,45 @@ public sealed partial class MainWindow : Window
         var normalized = BackingDocumentConventions.NormalizePath(backingDoc);
         return File.Exists(Path.GetFullPath(
             Path.Combine(projectRoot, normalized.Replace('/', Path.DirectorySeparatorChar))));
+    }
+
+    /// <summary>
+    /// After an edit moved a card's spec out of its card folder, the document pane stops showing
+    /// the old spec; when that folder went away, it also stops showing any other document from it
+    /// that is gone from disk. The card's new document stays open.
+    /// </summary>
+    private void CloseStaleBackingDocument(
+        string projectRoot,
+        string? oldBacking,
+        string? newBacking,
+        bool replacedOrMissing,
+        bool organizeFolderDeleted)
+    {
+        var oldPath = NormalizeOptionalPath(oldBacking);
+        if (oldPath is null)
+        {
+            return;
+        }
+
+        if (replacedOrMissing)
+        {
+            CloseCardDocumentIfShowing(oldPath);
+        }
+
+        var shownPath = NormalizeOptionalPath(_cardDocumentPane!.CurrentDocument?.RelativePath);
+        // The card folder is everything up to the old spec's own file name.
+        var oldFolder = oldPath[..(oldPath.LastIndexOf('/') + 1)];
+        if (!organizeFolderDeleted
+            || shownPath is null
+            || oldFolder.Length == 0
+            || !shownPath.StartsWith(oldFolder, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(shownPath, NormalizeOptionalPath(newBacking), StringComparison.OrdinalIgnoreCase)
+            || BackingDocumentExists(projectRoot, shownPath))
+        {
+            return;
+        }
+
+        CloseCardDocument();
     }
 
     private void CloseCardDocumentIfShowing(string relativePath)

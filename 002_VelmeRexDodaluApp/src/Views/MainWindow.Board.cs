@@ -22,7 +22,7 @@ public sealed partial class MainWindow
     /// <see cref="_shellSessionGate"/> serialises concurrent writers so two
     /// overlapping load-modify-save sequences can't race.
     /// </summary>
-    private async Task SaveShellSessionIfChangedAsync()
+    private async Task SaveShellSessionAsync()
     {
         // With no project open there is no session to write.
         if (string.IsNullOrWhiteSpace(_currentProjectRoot))
@@ -70,7 +70,7 @@ public sealed partial class MainWindow
             await DodaluLog.ErrorAsync(
                 "Could not save shell session",
                 ex,
-                new() { ["projectRoot"] = projectRoot });
+                new Dictionary<string, string?> { ["projectRoot"] = projectRoot });
         }
         finally
         {

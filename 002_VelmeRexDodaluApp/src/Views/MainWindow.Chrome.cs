@@ -673,7 +673,7 @@ public sealed partial class MainWindow
             try
             {
                 var root = await _projects.CreateBoardFromTrelloImportAsync(result.TrelloImport);
-                await OpenProjectAsync(root, openedNew: true);
+                await OpenProjectAsync(root, openInBoardEditMode: true);
             }
             catch (Exception error)
             {
@@ -720,7 +720,7 @@ public sealed partial class MainWindow
                 lookAssetRoot,
                 result.Overrides,
                 _appOptions.Current.ThemeMode);
-            await OpenProjectAsync(root, openedNew: true);
+            await OpenProjectAsync(root, openInBoardEditMode: true);
         }
         catch (Exception err)
         {

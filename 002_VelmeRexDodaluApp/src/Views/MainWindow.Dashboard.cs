@@ -156,7 +156,7 @@ public sealed partial class MainWindow
                     this,
                     result.FailureTitle ?? "Could not update card",
                     result.FailureMessage ?? "Dodalu could not update this card.",
-                    Presentation: DialogPlacementMode.NearLauncher);
+                    placement: DialogPlacementMode.NearLauncher);
                 break;
         }
     }
@@ -671,7 +671,7 @@ public sealed partial class MainWindow
                 this,
                 "Could not add work",
                 exception.Message,
-                Presentation: DialogPlacementMode.NearLauncher);
+                placement: DialogPlacementMode.NearLauncher);
         }
     }
 
@@ -737,7 +737,7 @@ public sealed partial class MainWindow
                     this,
                     result.FailureTitle ?? "Could not open card document",
                     result.FailureMessage ?? "Dodalu could not open this document.",
-                    Presentation: DialogPlacementMode.NearLauncher);
+                    placement: DialogPlacementMode.NearLauncher);
                 break;
             case CardDocumentCommandOutcome.NoChange:
                 UpdateCardDocumentBackButton();
@@ -797,7 +797,7 @@ public sealed partial class MainWindow
             this,
             "Could not open card document",
             $"Dodalu could not open {result.Document.RelativePath}.{Environment.NewLine}{Environment.NewLine}{result.ErrorMessage}",
-            Presentation: DialogPlacementMode.NearLauncher);
+            placement: DialogPlacementMode.NearLauncher);
     }
 
     /// <summary>Default card-doc width: half the workspace, but never under 420.</summary>

@@ -251,7 +251,7 @@ public sealed partial class MainWindow : Window
             await SavePaneLayoutsForShutdownAsync();
         // Pane layouts are saved above before the card document and help panes are closed here.
         CloseCardDocument();
-        CloseHelp(persistCurrent: false);
+        CloseHelp();
 
         // UnregisterAndIsLastInstance must stay the left operand so this instance is always
         // unregistered. If the operands were swapped, `||` would skip unregistering whenever no

@@ -29,8 +29,9 @@ public sealed record DashboardCardCommandResult(
 
 public enum DashboardCardCommandOutcome
 {
-    Applied,
     Refreshed,
+    /// <summary>What callers test for after a command changed the board; the same as Refreshed.</summary>
+    Applied = Refreshed,
     NoChange,
     Failed
 }
