@@ -617,7 +617,8 @@ public sealed partial class DashboardView : UserControl
         var row = 0;
         if (features.PutsStageTitleOnOwnRow)
         {
-            titleArea.Children.Add(titleHost.WithGridColumn(1));
+            titleArea.Children.Add(titleHost);
+            Grid.SetColumnSpan(titleHost, 2);
             Grid.SetColumnSpan(titleArea, 2);
             header.Children.Add(titleArea);
             header.RowDefinitions.Add(new RowDefinition(GridLength.Auto));

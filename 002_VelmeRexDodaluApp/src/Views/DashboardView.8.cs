@@ -422,7 +422,7 @@ public sealed partial class DashboardView : UserControl
         host.PointerEntered += (_, _) =>
         {
             foreach (var reveal in reveals)
-                SetHoverReveal(reveal, visible: keyboardFocusShows || _isBoardEditing, preserveSpace);
+                SetHoverReveal(reveal, visible: true, preserveSpace);
         };
         host.PointerExited += (_, _) =>
         {
