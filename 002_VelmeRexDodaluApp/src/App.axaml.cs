@@ -23,7 +23,7 @@ public sealed partial class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
-        Services = BuildServices();
+        BuildServices();
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             desktop.MainWindow = new MainWindow();
 
@@ -31,8 +31,9 @@ public sealed partial class App : Application
     }
 
     /// <summary>
-    /// Every service the main window takes, as singletons: the core (mediator, handlers, the one
-    /// board store whose save hook feeds undo) and the app services built as elsewhere in the app.
+    /// Builds <see cref="Services"/>: every service the main window takes, as singletons: the core
+    /// (mediator, handlers, the one board store whose save hook feeds undo) and the app services
+    /// built as elsewhere in the app.
     /// </summary>
     public static IServiceProvider BuildServices()
     {
@@ -66,6 +67,6 @@ public sealed partial class App : Application
             var appOptions = provider.GetRequiredService<AppOptionsService>();
             return new BoardUndoService(() => TimeSpan.FromSeconds(appOptions.Current.ExternalUndoCoalesceSeconds));
         });
-        return services.BuildServiceProvider();
+        return Services = services.BuildServiceProvider();
     }
 }

@@ -53,6 +53,11 @@ public static class DockableWorkspaceLayout
         {
             pane.LeftSplitter.IsVisible = false;
             pane.RightSplitter.IsVisible = false;
+            // Avalonia's Grid throws while measuring a child whose column is past its definitions,
+            // so the parts left out of this layout (a closed pane, hidden splitters) go to column 0.
+            Grid.SetColumn(pane.Panel, 0);
+            Grid.SetColumn(pane.LeftSplitter, 0);
+            Grid.SetColumn(pane.RightSplitter, 0);
         }
 
         foreach (var pane in docked.Where(static pane => pane.State.Placement == DockablePanePlacement.Left))
