@@ -16,9 +16,11 @@ internal static class Program
     [STAThread]
     public static void Main(string[] args)
     {
-        VelopackApp.Build()
-            .OnBeforeUninstallFastCallback(_ => DodaluUninstallCleanup.Run())
-            .Run();
+        // Velopack runs uninstall hooks on Windows only.
+        var velopack = VelopackApp.Build();
+        if (OperatingSystem.IsWindows())
+            velopack.OnBeforeUninstallFastCallback(_ => DodaluUninstallCleanup.Run());
+        velopack.Run();
 
         if (LicenseNagCli.TryApplyAsync(args).GetAwaiter().GetResult())
             return;
