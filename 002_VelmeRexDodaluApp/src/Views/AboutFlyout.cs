@@ -63,12 +63,17 @@ public sealed class AboutFlyout : UserControl
 
         _root = new Border
         {
+            Name = "RootBorder",
             Padding = new Thickness(isPaneHosted ? 16 : 20),
             CornerRadius = new CornerRadius(isPaneHosted ? 0 : 10),
             BorderThickness = new Thickness(isPaneHosted ? 0 : 1),
             Child = body
         };
         Content = _root;
+        // The popup helper looks the frame up by name, as in the flyouts loaded from markup.
+        var names = new NameScope();
+        names.Register(_root.Name, _root);
+        NameScope.SetNameScope(this, names);
         ActualThemeVariantChanged += (_, _) => ApplyThemeBrushes();
         ApplyThemeBrushes();
     }
@@ -85,7 +90,7 @@ public sealed class AboutFlyout : UserControl
 
     private void BuildAppSettings(StackPanel body)
     {
-        body.Children.Add(new TextBlock { Text = "Dodalu " + _updates.CurrentVersion, FontWeight = FontWeight.SemiBold });
+        body.Children.Add(new TextBlock { Text = "Dodalu " + _updates.CurrentVersion, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap });
 
         var themeBox = new ComboBox
         {
