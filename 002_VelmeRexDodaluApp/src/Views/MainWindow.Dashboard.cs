@@ -856,6 +856,8 @@ public sealed partial class MainWindow
             return;
         }
 
+        // The root is kept before any await, as leaving the board clears _currentProjectRoot.
+        var projectRoot = _currentProjectRoot;
         try
         {
             // The layout is captured before waiting on the gate, so it reflects the panel at call
@@ -866,9 +868,9 @@ public sealed partial class MainWindow
             await _shellSessionGate.WaitAsync();
             try
             {
-                var session = await _projects.LoadShellSessionAsync(_currentProjectRoot);
+                var session = await _projects.LoadShellSessionAsync(projectRoot);
                 _paneLayouts.SaveCardDocument(session, layout);
-                await _projects.SaveShellSessionAsync(_currentProjectRoot, session);
+                await _projects.SaveShellSessionAsync(projectRoot, session);
             }
             finally
             {
@@ -880,7 +882,7 @@ public sealed partial class MainWindow
             // Failures are only logged; the pane stays as it is.
             await DodaluLog.ErrorAsync("Could not save card document layout", ex, new Dictionary<string, string>
             {
-                ["projectRoot"] = _currentProjectRoot
+                ["projectRoot"] = projectRoot
             });
         }
     }
