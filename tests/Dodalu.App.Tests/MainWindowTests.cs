@@ -1,0 +1,82 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Microsoft.Extensions.DependencyInjection;
+using VelmeRex.Dodalu.App.Services;
+using VelmeRex.Dodalu.App.Views;
+using VelmeRex.MetalOculus.Avalonia;
+using static VelmeRex.Dodalu.App.Tests.WelcomeViewTests;
+
+namespace VelmeRex.Dodalu.App.Tests;
+
+[Collection(nameof(MainWindowCollection))]
+public sealed class MainWindowTests
+{
+    /// <summary>Starts the window as the program does, with --open, and goes past the licence nag.</summary>
+    private static async Task<MainWindow> OpenBoardWindowAsync(string board)
+    {
+        LaunchArguments.Configure(["--open", board]);
+        App.BuildServices();
+        var window = new MainWindow();
+        window.Show();
+        var nagHost = window.FindControl<ContentControl>("LicenseNagHost")!;
+        await UntilAsync(() => nagHost.Content is LicenseNagView);
+        Click(Named<Button>((LicenseNagView)nagHost.Content!, "LicenseNagContinueButton"));
+        var dashboardHost = window.FindControl<ContentControl>("DashboardContentHost")!;
+        await UntilAsync(() => dashboardHost.Content is DashboardView);
+        return window;
+    }
+
+    [AvaloniaFact]
+    public async Task A_folder_opened_with_open_becomes_a_board_with_a_column_for_each_stage()
+    {
+        TestEnvironment.SkipWhereHomeIsNotRedirected();
+        var board = TestEnvironment.NewFolder("open-board");
+        var window = await OpenBoardWindowAsync(board);
+        try
+        {
+            var stages = (await App.Services.GetRequiredService<DodaluProjectService>().LoadStateAsync(board)).Stages;
+            Assert.NotEmpty(stages);
+            var columns = window.FindControl<ContentControl>("DashboardContentHost")!.GetLogicalDescendants()
+                .OfType<Border>()
+                .Where(border => border.Classes.Contains("dodalu-column"))
+                .Select(border => (string)border.Tag!)
+                // The archived cards have a column of their own, which is no stage.
+                .Where(stageId => stageId != "__archived__");
+            Assert.Equal(stages.OrderBy(stage => stage.Index).Select(stage => stage.Id), columns);
+            Assert.False(window.FindControl<ContentControl>("WelcomeHost")!.IsVisible);
+        }
+        finally
+        {
+            window.Close();
+            LaunchArguments.Configure([]);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Help_opened_with_F1_beside_a_board_closes_again_and_the_window_still_lays_out()
+    {
+        TestEnvironment.SkipWhereHomeIsNotRedirected();
+        var window = await OpenBoardWindowAsync(TestEnvironment.NewFolder("help-board"));
+        try
+        {
+            var help = window.FindControl<MetalOculusPane>("HelpPanel")!;
+            window.KeyPress(Key.F1, RawInputModifiers.None, PhysicalKey.F1, null);
+            await UntilAsync(() => help.IsOpen && help.PaneContent is not null);
+            window.UpdateLayout();
+
+            help.CloseButton.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            window.UpdateLayout();
+
+            Assert.False(help.IsOpen);
+            Assert.Single(window.FindControl<MetalOculusPaneContainer>("WorkspacePaneContainer")!.ColumnDefinitions);
+        }
+        finally
+        {
+            window.Close();
+            LaunchArguments.Configure([]);
+        }
+    }
+}
