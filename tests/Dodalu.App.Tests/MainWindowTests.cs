@@ -14,21 +14,6 @@ namespace VelmeRex.Dodalu.App.Tests;
 [Collection(nameof(MainWindowCollection))]
 public sealed class MainWindowTests
 {
-    /// <summary>Starts the window as the program does, with --open, and goes past the licence nag.</summary>
-    private static async Task<MainWindow> OpenBoardWindowAsync(string board)
-    {
-        LaunchArguments.Configure(["--open", board]);
-        App.BuildServices();
-        var window = new MainWindow();
-        window.Show();
-        var nagHost = window.FindControl<ContentControl>("LicenseNagHost")!;
-        await UntilAsync(() => nagHost.Content is LicenseNagView);
-        Click(Named<Button>((LicenseNagView)nagHost.Content!, "LicenseNagContinueButton"));
-        var dashboardHost = window.FindControl<ContentControl>("DashboardContentHost")!;
-        await UntilAsync(() => dashboardHost.Content is DashboardView);
-        return window;
-    }
-
     [AvaloniaFact]
     public async Task A_folder_opened_with_open_becomes_a_board_with_a_column_for_each_stage()
     {
@@ -50,8 +35,7 @@ public sealed class MainWindowTests
         }
         finally
         {
-            window.Close();
-            LaunchArguments.Configure([]);
+            await CloseAsync(window);
         }
     }
 
@@ -75,8 +59,7 @@ public sealed class MainWindowTests
         }
         finally
         {
-            window.Close();
-            LaunchArguments.Configure([]);
+            await CloseAsync(window);
         }
     }
 }

@@ -42,8 +42,33 @@ public sealed class WelcomeViewTests
         }
         finally
         {
-            window.Close();
+            await CloseAsync(window);
         }
+    }
+
+    /// <summary>Starts the window as the program does, with --open or without (the boards page), and goes past the licence nag.</summary>
+    internal static async Task<MainWindow> OpenBoardWindowAsync(string? board)
+    {
+        LaunchArguments.Configure(board is null ? [] : ["--open", board]);
+        App.BuildServices();
+        var window = new MainWindow();
+        window.Show();
+        var nagHost = window.FindControl<ContentControl>("LicenseNagHost")!;
+        await UntilAsync(() => nagHost.Content is LicenseNagView);
+        Click(Named<Button>((LicenseNagView)nagHost.Content!, "LicenseNagContinueButton"));
+        var host = window.FindControl<ContentControl>(board is null ? "WelcomeHost" : "DashboardContentHost")!;
+        await UntilAsync(() => board is null ? host.Content is WelcomeView : host.Content is DashboardView);
+        return window;
+    }
+
+    /// <summary>Closing takes the window two passes; the test waits for both, so no save is left running.</summary>
+    internal static async Task CloseAsync(MainWindow window)
+    {
+        var closed = false;
+        window.Closed += (_, _) => closed = true;
+        window.Close();
+        await UntilAsync(() => closed);
+        LaunchArguments.Configure([]);
     }
 
     internal static T Named<T>(ILogical root, string name) where T : Control =>
