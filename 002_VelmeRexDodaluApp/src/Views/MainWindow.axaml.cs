@@ -424,12 +424,18 @@ public sealed partial class MainWindow : Window
         await RefreshDashboardStateAsync(projectRoot, state);
     }
 
-    private Task<bool> ConfirmAttachmentCopyAsync(
+    private async Task<bool> ConfirmAttachmentCopyAsync(
         string projectRoot,
         IReadOnlyList<AttachmentCopySizing.Entry> entries,
         Control? launcher = null)
     {
-        return Task.FromResult(true);
+        // The board asks only before copies larger in all than its threshold; turning the prompt
+        // off raises that threshold out of reach.
+        var features = (await _projects.LoadStateAsync(projectRoot)).Features;
+        if (features.ConfirmAttachmentCopies == false
+            || entries.Sum(entry => entry.Bytes) <= (features.ConfirmAttachmentCopyOverMb ?? 25) * 1024L * 1024L)
+            return true;
+        return (await AttachmentCopyConfirmDialog.ShowAsync(this, projectRoot, entries, CurrentDialogPlacement, launcher)).Confirmed;
     }
 
     private void WireCardDocumentPaneForProject(string? projectRoot)
