@@ -53,9 +53,6 @@ public sealed class BoardFeatures
     [JsonIgnore] public bool ShowsRemainingEffort => ShowRemainingEffort != false;
     [JsonIgnore] public bool ShowsSpentEffort => ShowSpentEffort == true;
 
-    /// <summary>Card references copied to the clipboard are the bare numbers while numbers are shown.</summary>
-    [JsonIgnore] public bool UsesCompactCardReferenceClipboard => UsesNumbers;
-
     public static BoardFeatures CreateDefault() => new();
 
     public BoardFeatures Clone() => (BoardFeatures)MemberwiseClone();

@@ -23,9 +23,6 @@ public sealed class BoardTemplateMetadata
     public bool HasStarterCards { get; set; }
     public string? WallpaperFileName { get; set; }
     public bool IsBuiltIn { get; set; }
-
-    /// <summary>Tag id to colour, for previewing a structure template's tags; built-in packs may carry it.</summary>
-    public IReadOnlyDictionary<string, string>? TagColors { get; set; }
 }
 
 /// <summary>What <see cref="BoardTemplateStore.SaveFromBoardAsync"/> takes from the board.</summary>
