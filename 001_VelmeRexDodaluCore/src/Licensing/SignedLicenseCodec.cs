@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -7,15 +9,18 @@ namespace VelmeRex.Dodalu.Core.Licensing;
 /// <summary>
 /// Offline licence keys of the form <c>DODALU1.&lt;payload&gt;.&lt;signature&gt;</c>, both parts
 /// base64url. The payload is UTF-8 JSON <c>{"owner":…,"email":…}</c>; the signature is ECDSA P-256
-/// with SHA-256 over the payload bytes, checked against the public key below. Only the public key
-/// is in the code; no signing key is kept in this repository.
+/// with SHA-256 over the payload bytes, checked against the public key below.
 /// </summary>
 public static class SignedLicenseCodec
 {
     private const string Prefix = "DODALU1.";
 
-    private const string PublicKey =
-        "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEek9qt+e56EBmp0JJsfQd+bmn7/lfL7G045CqobDnCtjXZwvrQsipXPI4Bumo2MI7mgzKj2ZW68IzLkIH1xhK/g==";
+    // The public key is a point made in the open, so that nobody holds its private half: x is the
+    // SHA-256 of this phrase and a counter, counting up until x³ − 3x + b is a square mod p, and y
+    // is that square's root. No private key was ever chosen, so anyone can check that none exists.
+    private const string PublicKeyPhrase = "Dodalu offline licence key: a P-256 point whose private half nobody holds";
+
+    private static readonly Lazy<ECParameters> PublicKey = new(DerivePublicKey);
 
     /// <summary>True when the text has the key's shape; the signature is not checked.</summary>
     public static bool LooksLikeSignedKey(string? key) => TrySplit(key, out _, out _);
@@ -27,8 +32,7 @@ public static class SignedLicenseCodec
         email = "";
         if (!TrySplit(key, out var payload, out var signature))
             return false;
-        using var ecdsa = ECDsa.Create();
-        ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(PublicKey), out _);
+        using var ecdsa = ECDsa.Create(PublicKey.Value);
         if (!ecdsa.VerifyData(payload, signature, HashAlgorithmName.SHA256))
             return false;
         try
@@ -48,6 +52,34 @@ public static class SignedLicenseCodec
         {
             return false;
         }
+    }
+
+    private static ECParameters DerivePublicKey()
+    {
+        var p = BigInteger.Parse("0ffffffff00000001000000000000000000000000ffffffffffffffffffffffff", NumberStyles.HexNumber);
+        var b = BigInteger.Parse("05ac635d8aa3a93e7b3ebbd55769886bc651d06b0cc53b0f63bce3c3e27d2604b", NumberStyles.HexNumber);
+        for (var counter = 0; ; counter++)
+        {
+            var x = new BigInteger(SHA256.HashData(Encoding.UTF8.GetBytes($"{PublicKeyPhrase} {counter}")), isUnsigned: true, isBigEndian: true);
+            if (x >= p)
+                continue;
+            var a = ((x * x * x - 3 * x + b) % p + p) % p;
+            // p ≡ 3 (mod 4), so a^((p+1)/4) is a square root of a whenever a has one.
+            var y = BigInteger.ModPow(a, (p + 1) / 4, p);
+            if (y * y % p != a)
+                continue;
+            return new ECParameters
+            {
+                Curve = ECCurve.NamedCurves.nistP256,
+                Q = new ECPoint { X = Coordinate(x), Y = Coordinate(y) },
+            };
+        }
+    }
+
+    private static byte[] Coordinate(BigInteger value)
+    {
+        var bytes = value.ToByteArray(isUnsigned: true, isBigEndian: true);
+        return [.. new byte[32 - bytes.Length], .. bytes];
     }
 
     private static bool TrySplit(string? key, out byte[] payload, out byte[] signature)

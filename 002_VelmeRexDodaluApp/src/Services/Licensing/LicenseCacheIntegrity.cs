@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using VelmeRex.Dodalu.App.Models;
+using VelmeRex.Dodalu.Core.Licensing;
 
 namespace VelmeRex.Dodalu.App.Services.Licensing;
 
@@ -29,8 +30,9 @@ public static class LicenseCacheIntegrity
     }
 
     /// <summary>
-    /// Succeeds only if the key, MAC and validation time are all present, the MAC matches and the
-    /// age is between 0 and 90 days. On failure the snapshot stays Unlicensed.
+    /// Succeeds only if the key, MAC and validation time are all present, the MAC matches, the key's
+    /// signature verifies and the age is between 0 and 90 days. On failure the snapshot stays
+    /// Unlicensed.
     /// </summary>
     public static bool TryReadTrustedCache(AppSettings settings, out LicenseSnapshot snapshot)
     {
@@ -48,6 +50,11 @@ public static class LicenseCacheIntegrity
             return false;
 
         if (!FixedTimeEqualsHex(ComputeMac(settings), settings.LicenseCacheMac))
+            return false;
+
+        // Anyone can read the MAC key, so a cache over a key that no signature backs (the offline
+        // check the provider makes) counts as altered.
+        if (!SignedLicenseCodec.TryValidate(settings.LicenseKey, out _, out _))
             return false;
 
         var age = DateTimeOffset.UtcNow - validated;
