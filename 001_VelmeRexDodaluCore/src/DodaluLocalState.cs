@@ -135,7 +135,7 @@ public static class DodaluLocalState
     }
 
     private static string LocalAppDataRoot =>
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
 
     /// <summary>
     /// True when the folder looks like a Velopack install directory.

@@ -41,6 +41,30 @@ public sealed class BoardDialogsTests
     }
 
     [AvaloniaFact]
+    public async Task A_colour_picked_in_the_board_edit_pane_is_stored_on_the_board()
+    {
+        TestEnvironment.SkipWhereHomeIsNotRedirected();
+        var board = TestEnvironment.NewFolder("edit-colours");
+        var window = await OpenBoardWindowAsync(board);
+        try
+        {
+            var flyout = await OpenBoardEditPaneAsync(window);
+            var section = flyout.GetLogicalDescendants().OfType<Expander>().First(expander =>
+                expander.Header is Panel header && header.Children.OfType<TextBlock>().Any(text => text.Text == "Card Background Color"));
+            var picker = section.GetLogicalDescendants().OfType<ColorSwatchPicker>().Single();
+            // The first swatch is the theme default; the second is the palette's first colour.
+            Click(picker.GetLogicalDescendants().OfType<Button>().ElementAt(1));
+
+            await StoredAsync(board, state =>
+                string.Equals(state.Appearance.CardBackgroundColor, picker.SelectedColor, StringComparison.OrdinalIgnoreCase));
+        }
+        finally
+        {
+            await CloseAsync(window);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task A_tag_renamed_in_the_board_edit_pane_stays_on_its_cards()
     {
         TestEnvironment.SkipWhereHomeIsNotRedirected();

@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
@@ -75,7 +76,8 @@ public sealed class DashboardViewTests
             CreateBucketAsync: (_, _) => none,
             PutCardsInBucketAsync: (_, _) => none,
             CreateCardInBucketAsync: (_, _) => none,
-            MoveCardsIntoBucketAsync: (_, _, _) => none,
+            MoveCardsIntoBucketAsync: (ids, bucketId, before) =>
+                board.ApplyAsync(board.Controller.MoveCardsIntoBucketAsync(root, ids, bucketId, before)),
             MoveCardStageAsync: (_, _, _, _) => none,
             MoveVisibleCardsAsync: (ids, stageId, before, insert) =>
                 board.ApplyAsync(board.Controller.MoveVisibleCardsAsync(root, ids, stageId, before, insert)),
@@ -134,6 +136,35 @@ public sealed class DashboardViewTests
         Assert.Equal(("New card", "doing"), (card.Title, card.StageId));
         Assert.Equal([card.Id], CardsIn(Column(board.View, "doing")));
         Assert.Empty(CardsIn(Column(board.View, "to-do")));
+    }
+
+    [AvaloniaFact]
+    public async Task A_card_dropped_on_a_closed_bucket_tile_is_put_in_the_bucket()
+    {
+        string bucketId = "", cardId = "";
+        var board = await OpenAsync(async (controller, root) =>
+        {
+            bucketId = (await controller.CreateBucketAsync(root, "doing", "Later")).State!.Cards.Single().Id;
+            cardId = (await controller.CreateCardAsync(root, "to-do", "Loose", "")).State!.Cards.Single(card => card.Title == "Loose").Id;
+        });
+        var window = TopLevel.GetTopLevel(board.View)!;
+        var tile = board.View.GetLogicalDescendants().OfType<Border>()
+            .Single(border => border.Classes.Contains("dodalu-card") && Equals(border.Tag, bucketId));
+        var onTile = tile.TranslatePoint(new Point(tile.Bounds.Width / 2, tile.Bounds.Height / 2), window)!.Value;
+        // What the view's own card drag carries: the clipboard payload and the in-process drag route.
+        var data = new DataTransfer();
+        CardClipboardUiService.PackPayload(
+            data,
+            await new CardClipboardUiService().Operations.BuildPayloadAsync(board.Root, [cardId], "copy"),
+            "dodalu-card:" + cardId);
+
+        await board.GestureAsync(() =>
+        {
+            window.DragDrop(onTile, RawDragEventType.DragOver, data, DragDropEffects.Move);
+            window.DragDrop(onTile, RawDragEventType.Drop, data, DragDropEffects.Move);
+        });
+
+        Assert.True(board.View.BoardState!.Cards.Single(card => card.Id == cardId).Parent!.IsBucket(bucketId));
     }
 
     [AvaloniaFact]

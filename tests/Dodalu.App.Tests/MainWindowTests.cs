@@ -40,6 +40,28 @@ public sealed class MainWindowTests
     }
 
     [AvaloniaFact]
+    public async Task A_board_that_fails_to_load_shows_its_error_and_then_the_boards_page()
+    {
+        TestEnvironment.SkipWhereHomeIsNotRedirected();
+        var board = TestEnvironment.NewFolder("broken-board");
+        await File.WriteAllTextAsync(Path.Combine(board, "dodalu.json"), """{"cards":[{"id":7}]}""");
+        var window = await StartPastTheNagAsync(["--open", board]);
+        try
+        {
+            await UntilAsync(() => window.OwnedWindows.OfType<ConfirmDialog>().Any());
+            Click(window.OwnedWindows.OfType<ConfirmDialog>().Single().FindControl<Button>("ConfirmButton")!);
+
+            var welcomeHost = window.FindControl<ContentControl>("WelcomeHost")!;
+            await UntilAsync(() => welcomeHost.Content is WelcomeView);
+            Assert.True(welcomeHost.IsVisible);
+        }
+        finally
+        {
+            await CloseAsync(window);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task Help_opened_with_F1_beside_a_board_closes_again_and_the_window_still_lays_out()
     {
         TestEnvironment.SkipWhereHomeIsNotRedirected();

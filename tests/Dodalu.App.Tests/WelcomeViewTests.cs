@@ -49,15 +49,21 @@ public sealed class WelcomeViewTests
     /// <summary>Starts the window as the program does, with --open or without (the boards page), and goes past the licence nag.</summary>
     internal static async Task<MainWindow> OpenBoardWindowAsync(string? board)
     {
-        LaunchArguments.Configure(board is null ? [] : ["--open", board]);
+        var window = await StartPastTheNagAsync(board is null ? [] : ["--open", board]);
+        var host = window.FindControl<ContentControl>(board is null ? "WelcomeHost" : "DashboardContentHost")!;
+        await UntilAsync(() => board is null ? host.Content is WelcomeView : host.Content is DashboardView);
+        return window;
+    }
+
+    internal static async Task<MainWindow> StartPastTheNagAsync(string[] args)
+    {
+        LaunchArguments.Configure(args);
         App.BuildServices();
         var window = new MainWindow();
         window.Show();
         var nagHost = window.FindControl<ContentControl>("LicenseNagHost")!;
         await UntilAsync(() => nagHost.Content is LicenseNagView);
         Click(Named<Button>((LicenseNagView)nagHost.Content!, "LicenseNagContinueButton"));
-        var host = window.FindControl<ContentControl>(board is null ? "WelcomeHost" : "DashboardContentHost")!;
-        await UntilAsync(() => board is null ? host.Content is WelcomeView : host.Content is DashboardView);
         return window;
     }
 

@@ -81,7 +81,7 @@ public sealed class ClaudeMcpClientAdapter : IMcpClientAdapter
         Path.Combine(
             OperatingSystem.IsMacOS()
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support")
-                : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
             "Claude",
             "claude_desktop_config.json");
 }

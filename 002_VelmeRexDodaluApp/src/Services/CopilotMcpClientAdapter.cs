@@ -88,7 +88,7 @@ public sealed class CopilotMcpClientAdapter : IMcpClientAdapter
     /// </summary>
     private static string GetConfigPath() =>
         Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
             "Code",
             "User",
             "mcp.json");

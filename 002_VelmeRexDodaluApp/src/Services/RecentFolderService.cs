@@ -13,7 +13,7 @@ public sealed class RecentFolderService
   /// <param name="settingsPath">Defaults to <c>%APPDATA%\Dodalu\settings.json</c>.</param>
   public RecentFolderService(string? settingsPath = null)
   {
-    var home = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+    var home = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
     _settingsPath = settingsPath ?? Path.Combine(home, "Dodalu", "settings.json");
   }
 

@@ -183,8 +183,9 @@ public sealed partial class BoardEditFlyout : UserControl
     {
         void persistIfStoredFromPicker()
         {
-            // Picker changes persist only once an optional field is touched, so showing a theme
-            // default writes nothing.
+            // A pick touches the field; showing a theme default (under _suppressPersist) writes nothing.
+            if (!_suppressPersist)
+                field.Touched = true;
             if (field.Optional && field.Touched)
             {
                 RefreshColorSwatches();

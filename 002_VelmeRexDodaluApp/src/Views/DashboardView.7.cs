@@ -163,7 +163,7 @@ public sealed partial class DashboardView : UserControl
             // Marked handled so the press does not also bubble up to the card's own pointer
             // handling.
             args.Handled = true;
-        }, RoutingStrategies.Bubble);
+        }, RoutingStrategies.Bubble, handledEventsToo: true);
         button.AddHandler(InputElement.PointerReleasedEvent, (_, args) =>
         {
             if (!armed || args.InitialPressMouseButton != MouseButton.Left)
@@ -181,7 +181,7 @@ public sealed partial class DashboardView : UserControl
             }
 
             CardRequested?.Invoke(this, card);
-        }, RoutingStrategies.Bubble);
+        }, RoutingStrategies.Bubble, handledEventsToo: true);
         // Losing capture cancels the press, so a later release does not open the card.
         button.PointerCaptureLost += (_, _) => armed = false;
 

@@ -135,11 +135,10 @@ public sealed partial class DashboardView : UserControl
             var targetCard = _state.Cards.FirstOrDefault(candidate => string.Equals(candidate.Id, targetCardId, StringComparison.OrdinalIgnoreCase));
             if (targetCard is not null && DodaluBoardRules.IsBucket(targetCard))
             {
-                var payload = e.DataTransfer?.TryGetText() ?? "";
                 // A drop into a bucket needs a live, unarchived, non-bucket card that is not the
                 // bucket itself. Otherwise the drop falls through to the before/after placement
                 // below.
-                if (TryGetLiveCardFromDragPayload(payload, out var draggedCard) &&
+                if (TryGetLiveCardFromDataTransfer(e.DataTransfer, out var draggedCard) &&
                     draggedCard is not null &&
                     !DodaluBoardRules.IsBucket(draggedCard) &&
                     !string.Equals(draggedCard.Id, targetCard.Id, StringComparison.OrdinalIgnoreCase))

@@ -471,8 +471,9 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        // During a live card edit, the editor handles the paste.
-        if (_liveCardEditActive)
+        // During a live card edit, or while the card document's editor has the keyboard focus,
+        // the editor handles the paste.
+        if (_liveCardEditActive || _cardDocumentPane.CurrentView is { IsEditing: true, IsKeyboardFocusWithin: true })
         {
             return;
         }
