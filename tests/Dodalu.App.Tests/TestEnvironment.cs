@@ -18,9 +18,6 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void Initialize()
     {
-        // GetFolderPath gives "" for a folder that does not exist, so both are made first.
-        Directory.CreateDirectory(Path.Combine(Home, ".config"));
-        Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
