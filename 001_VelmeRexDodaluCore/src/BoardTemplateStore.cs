@@ -267,8 +267,8 @@ public sealed class BoardTemplateStore
         foreach (var file in Directory.EnumerateFiles(sourceDir))
         {
             var name = Path.GetFileName(file);
-            // overwrite is false, so files that are already in the destination are not replaced.
-            File.Copy(file, Path.Combine(destDir, name), overwrite: false);
+            // overwrite is true, so leftovers from an incomplete earlier copy or save are replaced.
+            File.Copy(file, Path.Combine(destDir, name), overwrite: true);
         }
     }
 

@@ -38,4 +38,20 @@ public sealed class BoardTemplateTests
         Assert.Equal("00001", created.Cards[1].Parent!.Id);
         Assert.Equal(3, created.NextCardNumber);
     }
+
+    [Fact]
+    public async Task A_built_in_pack_left_half_copied_is_copied_again_and_listed()
+    {
+        var pack = Directory.CreateDirectory(Path.Combine(TestBoard.TempRoot, "pack-" + Guid.NewGuid().ToString("N"), "builtin-scrum")).FullName;
+        File.WriteAllText(Path.Combine(pack, BoardTemplateStore.MetadataFileName), """{ "id": "builtin-scrum", "name": "Scrum", "hasStructure": true }""");
+        File.WriteAllText(Path.Combine(pack, BoardTemplateStore.ContentFileName), "{}");
+        var store = new BoardTemplateStore(Path.Combine(TestBoard.TempRoot, "templates-" + Guid.NewGuid().ToString("N")));
+        // An earlier copy stopped after the content file, before template.json.
+        var leftover = Directory.CreateDirectory(Path.Combine(store.TemplatesRoot, "builtin-scrum")).FullName;
+        File.WriteAllText(Path.Combine(leftover, BoardTemplateStore.ContentFileName), "{}");
+
+        store.EnsureBuiltInTemplates(Path.GetDirectoryName(pack));
+
+        Assert.Contains(await store.ListAsync(), template => template is { Id: "builtin-scrum", Name: "Scrum", IsBuiltIn: true });
+    }
 }
