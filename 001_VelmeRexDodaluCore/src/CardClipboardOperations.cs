@@ -340,6 +340,7 @@ public sealed class CardClipboardOperations
             }
         }
 
+        var attachmentsFailed = false;
         foreach (var (newId, item, attachmentsCrossBoard) in pendingAttachments)
         {
             try
@@ -349,6 +350,7 @@ public sealed class CardClipboardOperations
             catch (Exception ex)
             {
                 failures.Add($"Attachments {newId}: {ex.Message}");
+                attachmentsFailed = true;
             }
         }
 
@@ -380,9 +382,10 @@ public sealed class CardClipboardOperations
         }
 
         var removed = new List<string>();
-        // Sources are removed only after everything else has been attempted. If removal fails, the
-        // cards exist on both boards and the failure is reported.
-        if (removeSourcesAfter)
+        // Sources are removed only after everything else has been attempted, and not at all when an
+        // attachment failed to copy. If removal fails, the cards exist on both boards and the
+        // failure is reported.
+        if (removeSourcesAfter && !attachmentsFailed)
         {
             try
             {
@@ -644,6 +647,7 @@ public sealed class CardClipboardOperations
         CancellationToken cancellationToken)
     {
         var mapped = new List<CardAttachment>();
+        Exception? copyFailure = null;
         foreach (var attachment in item.Attachments)
         {
             if (string.IsNullOrWhiteSpace(attachment.RelativePath))
@@ -672,8 +676,8 @@ public sealed class CardClipboardOperations
             }
 
             // Anything else is copied into the new card's attachments folder. A source that is
-            // missing, unreadable or fails to copy is skipped quietly and never counted as a
-            // failure.
+            // missing or unreadable is skipped quietly; the first copy that fails is raised to the
+            // caller as a failure once the copies that worked are recorded.
             if (string.IsNullOrWhiteSpace(attachment.AbsolutePath))
             {
                 continue;
@@ -717,8 +721,9 @@ public sealed class CardClipboardOperations
                     File.Copy(sourceAbsolute, destinationAbsolute, overwrite: false);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                copyFailure ??= ex;
                 continue;
             }
 
@@ -734,6 +739,11 @@ public sealed class CardClipboardOperations
 
         if (mapped.Count == 0)
         {
+            if (copyFailure is not null)
+            {
+                throw copyFailure;
+            }
+
             return;
         }
 
@@ -767,6 +777,10 @@ public sealed class CardClipboardOperations
             card.Attachments = mapped;
             return DodaluBoardUpdate<bool>.Save(true);
         }, cancellationToken);
+        if (copyFailure is not null)
+        {
+            throw copyFailure;
+        }
     }
 
     private async Task<CardClipboardItem> CaptureItemAsync(
