@@ -319,7 +319,21 @@ public sealed class DodaluLookStore
         }
     }
 
-    /// <summary>If the project dodalu.ui.json does not have useSharedLook:true, move it into the boards directory.</summary>
+    private static bool IsParseableJson(string lookPath)
+    {
+        try
+        {
+            using var stream = AtomicFile.OpenReadWithRetry(lookPath);
+            using var doc = JsonDocument.Parse(stream);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    /// <summary>If the project dodalu.ui.json parses and does not have useSharedLook:true, move it into the boards directory.</summary>
     private void TryAdoptLeftoverUnsharedLook(string projectRoot, string projectId)
     {
         if (DodaluLocalState.IsUnderDirectory(projectRoot, _boardsRoot))
@@ -327,7 +341,7 @@ public sealed class DodaluLookStore
 
         var shadowPath = Path.Combine(GetShadowDirectory(projectId), LookFileName);
         var projectLook = Path.Combine(projectRoot, LookFileName);
-        if (!File.Exists(projectLook) || TryReadUseSharedLook(projectLook))
+        if (!File.Exists(projectLook) || TryReadUseSharedLook(projectLook) || !IsParseableJson(projectLook))
             return;
 
         try

@@ -88,4 +88,17 @@ public sealed class BoardSettingsTests
         Assert.DoesNotContain("usesEffort", json);
         Assert.False(JsonNode.Parse(json)!["useNumbers"]!.GetValue<bool>());
     }
+
+    [Fact]
+    public async Task A_shared_look_left_with_merge_conflict_markers_stays_in_the_project()
+    {
+        using var board = new TestBoard();
+        await board.StateAsync();
+        var conflicted = "<<<<<<< HEAD\n{ \"useSharedLook\": true, \"appearance\": { \"backgroundColor\": \"#101010\" } }\n=======\n{ \"useSharedLook\": true }\n>>>>>>> theirs\n";
+        File.WriteAllText(Path.Combine(board.Root, "dodalu.ui.json"), conflicted);
+
+        await board.StateAsync();
+
+        Assert.Equal(conflicted, board.Read("dodalu.ui.json"));
+    }
 }
