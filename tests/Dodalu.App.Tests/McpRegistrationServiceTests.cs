@@ -65,6 +65,24 @@ public sealed class McpRegistrationServiceTests
     }
 
     [Fact]
+    public async Task A_codex_table_header_with_a_trailing_comment_is_still_found_and_replaced()
+    {
+        var config = Path.Combine(Path.GetTempPath(), "dodalu-codex-" + Guid.NewGuid().ToString("N"), "config.toml");
+        var adapter = new CodexMcpClientAdapter(config);
+        Directory.CreateDirectory(Path.GetDirectoryName(config)!);
+        await File.WriteAllTextAsync(config,
+            "[mcp_servers.dodalu] # added by hand\ncommand = \"/old/install/VelmeRex.Dodalu.Mcp\"\n\n[mcp_servers.other] # mine\ncommand = \"other-server\"\n");
+        Assert.Equal("/old/install/VelmeRex.Dodalu.Mcp", (await adapter.GetStatusAsync("/new/VelmeRex.Dodalu.Mcp", null)).ConfiguredCommand);
+
+        await adapter.InstallAsync("/new/VelmeRex.Dodalu.Mcp");
+
+        var text = await File.ReadAllTextAsync(config);
+        Assert.Single(text.Split("[mcp_servers.dodalu]").Skip(1));
+        Assert.Contains("[mcp_servers.other] # mine\ncommand = \"other-server\"", text.ReplaceLineEndings("\n"));
+        Assert.Equal("/new/VelmeRex.Dodalu.Mcp", (await adapter.GetStatusAsync("/new/VelmeRex.Dodalu.Mcp", null)).ConfiguredCommand);
+    }
+
+    [Fact]
     public async Task Probe_gets_answers_to_initialize_and_ping_from_the_server_beside_the_app()
     {
         var result = await McpRegistrationService.ProbeServerAsync();

@@ -102,9 +102,10 @@ public sealed class CodexMcpClientAdapter : IMcpClientAdapter
             var trimmed = line.Trim();
             // Any header line ends the skip. Keys and comments up to the next header count as part
             // of the dodalu block.
-            if (trimmed.StartsWith("[", StringComparison.Ordinal) && trimmed.EndsWith("]", StringComparison.Ordinal))
+            var header = StripTrailingComment(trimmed);
+            if (header.StartsWith("[", StringComparison.Ordinal) && header.EndsWith("]", StringComparison.Ordinal))
             {
-                if (IsDodaluMcpTable(trimmed))
+                if (IsDodaluMcpTable(header))
                 {
                     skipping = true;
                     continue;
@@ -128,6 +129,13 @@ public sealed class CodexMcpClientAdapter : IMcpClientAdapter
         return string.Join(Environment.NewLine, kept) + Environment.NewLine;
     }
 
+    private static string StripTrailingComment(string trimmed)
+    {
+        // A '#' inside a quoted table name comes before the closing bracket and is kept.
+        var hash = trimmed.IndexOf('#', trimmed.IndexOf(']') + 1);
+        return hash < 0 ? trimmed : trimmed[..hash].TrimEnd();
+    }
+
     private static bool IsDodaluMcpTable(string trimmed) =>
         trimmed.Equals("[mcp_servers.dodalu]", StringComparison.OrdinalIgnoreCase) ||
         trimmed.StartsWith("[mcp_servers.dodalu.", StringComparison.OrdinalIgnoreCase);
@@ -139,9 +147,10 @@ public sealed class CodexMcpClientAdapter : IMcpClientAdapter
         foreach (var line in lines)
         {
             var trimmed = line.Trim();
-            if (trimmed.StartsWith("[", StringComparison.Ordinal) && trimmed.EndsWith("]", StringComparison.Ordinal))
+            var header = StripTrailingComment(trimmed);
+            if (header.StartsWith("[", StringComparison.Ordinal) && header.EndsWith("]", StringComparison.Ordinal))
             {
-                inBlock = IsDodaluMcpTable(trimmed);
+                inBlock = IsDodaluMcpTable(header);
                 continue;
             }
 
