@@ -66,9 +66,8 @@ public sealed class AppInstanceCoordinator : IDisposable
     private HashSet<int> Mutate(Func<HashSet<int>, HashSet<int>> mutate)
     {
         // FileShare.None makes the read-modify-write exclusive across processes. A concurrent open
-        // elsewhere fails with IOException instead of waiting, and this method does not catch it.
-        using var stream = new FileStream(_registryPath, FileMode.OpenOrCreate, FileAccess.ReadWrite,
-            FileShare.None);
+        // elsewhere fails with IOException, so the open is retried briefly before giving up.
+        using var stream = OpenRegistryExclusive();
         var pids = ReadFromStream(stream);
         pids = PruneDead(mutate(pids));
         // Truncates first so that shorter JSON leaves no trailing bytes from the old content.
@@ -78,6 +77,22 @@ public sealed class AppInstanceCoordinator : IDisposable
         JsonSerializer.Serialize(stream, pids.OrderBy(id => id).ToArray(), JsonOptions);
         stream.Flush();
         return pids;
+    }
+
+    private FileStream OpenRegistryExclusive()
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                return new FileStream(_registryPath, FileMode.OpenOrCreate, FileAccess.ReadWrite,
+                    FileShare.None);
+            }
+            catch (IOException) when (attempt < 50)
+            {
+                Thread.Sleep(20);
+            }
+        }
     }
 
     private HashSet<int> ReadLivePids()
