@@ -34,7 +34,8 @@ public sealed class BoardThumbnailControl : Control
             try
             {
                 var dest = ComputeCoverRect(bounds, _wallpaper.PixelSize);
-                context.DrawImage(_wallpaper, new Rect(_wallpaper.Size), dest);
+                using (context.PushClip(bounds))
+                    context.DrawImage(_wallpaper, new Rect(_wallpaper.Size), dest);
             }
             catch { /* image may have failed to decode; fall back to backdrop */ }
         }
