@@ -117,6 +117,39 @@ public sealed class BoardDialogsTests
     }
 
     [AvaloniaFact]
+    public async Task A_card_editor_taller_than_the_window_scrolls()
+    {
+        TestEnvironment.SkipWhereHomeIsNotRedirected();
+        var board = TestEnvironment.NewFolder("edit-tall-card");
+        var mediator = App.BuildServices().GetRequiredService<IMediator>();
+        var card = (await mediator.Send(new CreateCardRequest(board, new BoardCardInput { Title = "Many files" }))).Card;
+        for (var i = 0; i < 40; i++)
+        {
+            File.WriteAllText(Path.Combine(board, $"note-{i}.txt"), "");
+            await mediator.Send(new LinkCardAttachmentRequest(board, card.Id, $"note-{i}.txt"));
+        }
+        var window = await OpenBoardWindowAsync(board);
+        try
+        {
+            var face = window.GetVisualDescendants().OfType<Border>().Single(border => border.Classes.Contains("dodalu-card"));
+            face.Focus();
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await UntilAsync(() => window.GetVisualDescendants().OfType<CardEditDialog>().Any());
+            var editor = window.GetVisualDescendants().OfType<CardEditDialog>().Single();
+            // The popup corrects its size once the editor is laid out.
+            await Task.Delay(200);
+            Dispatcher.UIThread.RunJobs();
+
+            var scroller = editor.GetVisualAncestors().OfType<ScrollViewer>().First();
+            Assert.True(scroller.Extent.Height > scroller.Viewport.Height + 1, $"{scroller.Extent.Height} within {scroller.Viewport.Height}");
+        }
+        finally
+        {
+            await CloseAsync(window);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task A_quick_board_made_in_the_new_board_wizard_opens_with_its_name_and_template_stages()
     {
         TestEnvironment.SkipWhereHomeIsNotRedirected();

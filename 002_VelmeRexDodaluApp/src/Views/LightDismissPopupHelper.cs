@@ -970,7 +970,7 @@ public static class LightDismissPopupHelper
             var border = ResolveChromeBorder(host);
 
             content.ClearValue(Layoutable.MinHeightProperty);
-            content.MaxHeight = plan.MaxHeight;
+            content.ClearValue(Layoutable.MaxHeightProperty);
             content.Measure(new Size(plan.Width, double.PositiveInfinity));
 
             var desiredHeight = Math.Max(
