@@ -526,16 +526,27 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        _projectStateWatcher.SuppressReloadsFor(TimeSpan.FromHours(1));
-        await _cardAttachments.AddImageBytesAsync(
-            projectRoot,
-            cardId,
-            bytes,
-            ".png",
-            "paste");
+        try
+        {
+            _projectStateWatcher.SuppressReloadsFor(TimeSpan.FromHours(1));
+            await _cardAttachments.AddImageBytesAsync(
+                projectRoot,
+                cardId,
+                bytes,
+                ".png",
+                "paste");
 
-        var state = await _projects.LoadStateAsync(projectRoot);
-        await RefreshDashboardStateAsync(projectRoot, state);
+            var state = await _projects.LoadStateAsync(projectRoot);
+            await RefreshDashboardStateAsync(projectRoot, state);
+        }
+        catch (Exception ex)
+        {
+            await ConfirmDialog.ShowMessageAsync(
+                this,
+                title: "Could not paste image",
+                message: ex.Message,
+                confirmText: "OK");
+        }
     }
 
     private void RefreshLicenseCornerNag()
