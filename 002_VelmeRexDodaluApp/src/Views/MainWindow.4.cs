@@ -251,7 +251,7 @@ public sealed partial class MainWindow : Window {
         var committed = false;
 
         void Commit() {
-            if (committed) {
+            if (committed || !ReferenceEquals(_projectTitleEditBox, box)) {
                 return;
             }
             committed = true;
