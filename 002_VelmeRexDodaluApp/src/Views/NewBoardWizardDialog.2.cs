@@ -36,7 +36,8 @@ public sealed partial class NewBoardWizardDialog : Window
         _newProjectPathPanel.IsVisible = newFolder;
         if (newFolder)
         {
-            RefreshNewProjectFolderPath();
+            if (string.IsNullOrWhiteSpace(_projectFolderPathBox.Text))
+                RefreshNewProjectFolderPath();
             RefreshSetDefaultProjectPathLink();
         }
     }
