@@ -144,7 +144,7 @@ public sealed class ProjectStateWatcherController : IDisposable
         if (_disposed)
             return;
 
-        CancellationTokenSource token;
+        CancellationToken token;
         lock (_watcherGate)
         {
             // Each event cancels the pending reload, so a burst of changes yields one reload after
@@ -152,10 +152,10 @@ public sealed class ProjectStateWatcherController : IDisposable
             _reloadDebounce?.Cancel();
             _reloadDebounce?.Dispose();
             _reloadDebounce = new CancellationTokenSource();
-            token = _reloadDebounce;
+            token = _reloadDebounce.Token;
         }
 
-        _ = DebouncedReloadAsync(token.Token);
+        _ = DebouncedReloadAsync(token);
     }
 
     private async Task DebouncedReloadAsync(CancellationToken cancellationToken)
