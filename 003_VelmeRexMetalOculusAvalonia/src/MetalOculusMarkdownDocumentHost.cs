@@ -342,6 +342,13 @@ public sealed partial class MetalOculusMarkdownDocumentHost : UserControl
 	{
 		return InlineProjectDocumentReference.Replace(markdown, match =>
 		{
+			var end = match.Index + match.Length;
+			if (match.Index > 0 && markdown[match.Index - 1] == '['
+				&& end < markdown.Length && markdown[end] == ']')
+			{
+				return match.Value;
+			}
+
 			var path = match.Groups["path"].Value.Trim();
 			// Turns `docs/a.md` into [`docs/a.md`](docs/a.md), keeping code styling while making
 			// it clickable.
