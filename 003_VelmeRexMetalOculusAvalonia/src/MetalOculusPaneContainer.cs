@@ -270,10 +270,10 @@ public sealed class MetalOculusPaneContainer : Grid
 
     private void AttachPaneCommands(MetalOculusPane pane)
     {
-        pane.DockLeftButton.Click += (_, _) => pane.DockLeft();
-        pane.DockRightButton.Click += (_, _) => pane.DockRight();
+        EventHandler<RoutedEventArgs> dockLeft = (_, _) => pane.DockLeft();
+        EventHandler<RoutedEventArgs> dockRight = (_, _) => pane.DockRight();
         // Float does nothing while the pane is closed.
-        pane.FloatButton.Click += (_, _) =>
+        EventHandler<RoutedEventArgs> floatPane = (_, _) =>
         {
             if (!pane.IsOpen)
             {
@@ -282,11 +282,36 @@ public sealed class MetalOculusPaneContainer : Grid
 
             pane.Float();
         };
-        pane.CloseButton.Click += (_, _) => pane.RequestClose(true);
+        EventHandler<RoutedEventArgs> closePane = (_, _) => pane.RequestClose(true);
+        pane.DockLeftButton.Click += dockLeft;
+        pane.DockRightButton.Click += dockRight;
+        pane.FloatButton.Click += floatPane;
+        pane.CloseButton.Click += closePane;
 
         // A title-bar press may start moving the floating window. Presses on or inside a Button
         // are excluded so the buttons still get their clicks.
-        pane.TitleBar.PointerPressed += (_, args) => TryBeginFloatingWindowMoveDrag(pane, args);
+        EventHandler<PointerPressedEventArgs> titleBarPressed = (_, args) => TryBeginFloatingWindowMoveDrag(pane, args);
+        pane.TitleBar.PointerPressed += titleBarPressed;
+
+        _registrations[pane].SplitterControllers.Add(new ActionDisposable(() =>
+        {
+            pane.DockLeftButton.Click -= dockLeft;
+            pane.DockRightButton.Click -= dockRight;
+            pane.FloatButton.Click -= floatPane;
+            pane.CloseButton.Click -= closePane;
+            pane.TitleBar.PointerPressed -= titleBarPressed;
+        }));
+    }
+
+    private sealed class ActionDisposable(Action dispose) : IDisposable
+    {
+        private Action? _dispose = dispose;
+
+        public void Dispose()
+        {
+            _dispose?.Invoke();
+            _dispose = null;
+        }
     }
 
     private bool TryBeginFloatingWindowMoveDrag(MetalOculusPane pane, PointerPressedEventArgs args) =>
