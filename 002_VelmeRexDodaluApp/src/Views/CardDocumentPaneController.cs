@@ -465,7 +465,7 @@ public sealed class CardDocumentPaneController : IDisposable
             return;
         }
 
-        CancellationTokenSource reloadToken;
+        CancellationToken reloadToken;
         // Watcher events arrive on thread-pool threads. Each event cancels the pending delay and
         // starts a new one, so only the last event in a burst leads to a reload.
         lock (_watcherGate)
@@ -473,10 +473,10 @@ public sealed class CardDocumentPaneController : IDisposable
             _reloadDebounce?.Cancel();
             _reloadDebounce?.Dispose();
             _reloadDebounce = new CancellationTokenSource();
-            reloadToken = _reloadDebounce;
+            reloadToken = _reloadDebounce.Token;
         }
 
-        _ = DebouncedReloadAsync(reloadToken.Token);
+        _ = DebouncedReloadAsync(reloadToken);
     }
 
     private async Task DebouncedReloadAsync(CancellationToken cancellationToken)
