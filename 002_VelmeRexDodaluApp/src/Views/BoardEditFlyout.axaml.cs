@@ -87,7 +87,7 @@ public sealed partial class BoardEditFlyout : UserControl
     private ToggleSwitch _changeSelectedCardColorsSwitch = null!;
     private ManageTagsDialog? _tagsEditor;
 
-#if BOARD_EDIT_FLYOUT_APPLY // A second copy of the flyout's setup (built empty, then seeded by Apply); the constructor in BoardEditFlyout.2.axaml.cs is the one built.
+#if BOARD_EDIT_FLYOUT_APPLY // A second copy of the flyout's setup (built empty, then seeded by Apply); the constructor in BoardEditFlyout.Features.cs is the one built.
     public BoardEditFlyout(
         string projectRoot,
         string projectId,
