@@ -234,7 +234,7 @@ public sealed class BoardTemplateStore
     }
 
     /// <summary>Ensures at least <c>builtin-classic-kanban</c> exists (same as <see cref="EnsureBuiltInTemplates"/>).</summary>
-    public void EnsureBuiltInDefaultAsync()
+    public void EnsureBuiltInDefault()
     {
         EnsureBuiltInTemplates();
     }

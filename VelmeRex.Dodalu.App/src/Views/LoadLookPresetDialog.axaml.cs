@@ -117,7 +117,7 @@ public sealed partial class LoadLookPresetDialog : UserControl
     public static async Task<BoardTemplateInfo?> ShowAsync(Window owner, Control launcher)
     {
         var store = new BoardTemplateStore();
-        store.EnsureBuiltInDefaultAsync();
+        store.EnsureBuiltInDefault();
         var all = await store.ListAsync();
         var templates = all
             .Where(t => t.HasLook)
