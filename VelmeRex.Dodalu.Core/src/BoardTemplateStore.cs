@@ -205,7 +205,7 @@ public sealed class BoardTemplateStore
 
     /// <summary>
     /// Seeds any missing built-in template folders from <c>BuiltInTemplates/</c> (or dev <c>art/templates</c>).
-    /// Existing folders are never overwritten.
+    /// Folders that already hold template.json are never overwritten.
     /// </summary>
     public void EnsureBuiltInTemplates(string? packRoot = null)
     {
