@@ -88,18 +88,22 @@ public sealed class DodaluLookStore
     /// Any unreadable, malformed or non-object file counts as not shared; only a literal JSON true
     /// opts in, so "true" as a string or 1 does not.
     /// </summary>
-    private static bool TryReadUseSharedLook(string lookPath)
+    private static bool TryReadUseSharedLook(string lookPath) => ReadUseSharedLook(lookPath) == true;
+
+    /// <summary>Null when the file cannot be read or parsed as JSON.</summary>
+    private static bool? ReadUseSharedLook(string lookPath)
     {
         try
         {
             using var stream = AtomicFile.OpenReadWithRetry(lookPath);
             using var doc = JsonDocument.Parse(stream);
-            return doc.RootElement.TryGetProperty("useSharedLook", out var shared)
+            return doc.RootElement.ValueKind == JsonValueKind.Object
+                   && doc.RootElement.TryGetProperty("useSharedLook", out var shared)
                    && shared.ValueKind == JsonValueKind.True;
         }
         catch
         {
-            return false;
+            return null;
         }
     }
 
@@ -319,20 +323,6 @@ public sealed class DodaluLookStore
         }
     }
 
-    private static bool IsParseableJson(string lookPath)
-    {
-        try
-        {
-            using var stream = AtomicFile.OpenReadWithRetry(lookPath);
-            using var doc = JsonDocument.Parse(stream);
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
     /// <summary>If the project dodalu.ui.json parses and does not have useSharedLook:true, move it into the boards directory.</summary>
     private void TryAdoptLeftoverUnsharedLook(string projectRoot, string projectId)
     {
@@ -341,7 +331,7 @@ public sealed class DodaluLookStore
 
         var shadowPath = Path.Combine(GetShadowDirectory(projectId), LookFileName);
         var projectLook = Path.Combine(projectRoot, LookFileName);
-        if (!File.Exists(projectLook) || TryReadUseSharedLook(projectLook) || !IsParseableJson(projectLook))
+        if (!File.Exists(projectLook) || ReadUseSharedLook(projectLook) is not false)
             return;
 
         try
