@@ -270,10 +270,13 @@ public sealed class MetalOculusPaneContainer : Grid
 
     private void AttachPaneCommands(MetalOculusPane pane)
     {
-        EventHandler<RoutedEventArgs> dockLeft = (_, _) => pane.DockLeft();
-        EventHandler<RoutedEventArgs> dockRight = (_, _) => pane.DockRight();
+        // The handlers are released with the splitters, so a later ConfigurePanes does not add a
+        // second set.
+        var handlers = _registrations[pane].SplitterControllers;
+        handlers.Add(pane.DockLeftButton.AddDisposableHandler(Button.ClickEvent, (_, _) => pane.DockLeft()));
+        handlers.Add(pane.DockRightButton.AddDisposableHandler(Button.ClickEvent, (_, _) => pane.DockRight()));
         // Float does nothing while the pane is closed.
-        EventHandler<RoutedEventArgs> floatPane = (_, _) =>
+        handlers.Add(pane.FloatButton.AddDisposableHandler(Button.ClickEvent, (_, _) =>
         {
             if (!pane.IsOpen)
             {
@@ -281,37 +284,12 @@ public sealed class MetalOculusPaneContainer : Grid
             }
 
             pane.Float();
-        };
-        EventHandler<RoutedEventArgs> closePane = (_, _) => pane.RequestClose(true);
-        pane.DockLeftButton.Click += dockLeft;
-        pane.DockRightButton.Click += dockRight;
-        pane.FloatButton.Click += floatPane;
-        pane.CloseButton.Click += closePane;
+        }));
+        handlers.Add(pane.CloseButton.AddDisposableHandler(Button.ClickEvent, (_, _) => pane.RequestClose(true)));
 
         // A title-bar press may start moving the floating window. Presses on or inside a Button
         // are excluded so the buttons still get their clicks.
-        EventHandler<PointerPressedEventArgs> titleBarPressed = (_, args) => TryBeginFloatingWindowMoveDrag(pane, args);
-        pane.TitleBar.PointerPressed += titleBarPressed;
-
-        _registrations[pane].SplitterControllers.Add(new ActionDisposable(() =>
-        {
-            pane.DockLeftButton.Click -= dockLeft;
-            pane.DockRightButton.Click -= dockRight;
-            pane.FloatButton.Click -= floatPane;
-            pane.CloseButton.Click -= closePane;
-            pane.TitleBar.PointerPressed -= titleBarPressed;
-        }));
-    }
-
-    private sealed class ActionDisposable(Action dispose) : IDisposable
-    {
-        private Action? _dispose = dispose;
-
-        public void Dispose()
-        {
-            _dispose?.Invoke();
-            _dispose = null;
-        }
+        handlers.Add(pane.TitleBar.AddDisposableHandler(InputElement.PointerPressedEvent, (_, args) => TryBeginFloatingWindowMoveDrag(pane, args)));
     }
 
     private bool TryBeginFloatingWindowMoveDrag(MetalOculusPane pane, PointerPressedEventArgs args) =>
