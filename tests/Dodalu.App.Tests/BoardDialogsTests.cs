@@ -101,12 +101,7 @@ public sealed class BoardDialogsTests
         var window = await OpenBoardWindowAsync(board);
         try
         {
-            // Enter on a focused card opens its editor, as a click does.
-            var card = window.GetVisualDescendants().OfType<Border>().Single(border => border.Classes.Contains("dodalu-card"));
-            card.Focus();
-            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
-            await UntilAsync(() => window.GetVisualDescendants().OfType<CardEditDialog>().Any());
-            Named<TextBox>(window.GetVisualDescendants().OfType<CardEditDialog>().Single(), "TitleBox").Text = "Final";
+            Named<TextBox>(await OpenCardEditorAsync(window), "TitleBox").Text = "Final";
 
             await StoredAsync(board, state => state.Cards.Single().Title == "Final");
         }
@@ -131,11 +126,7 @@ public sealed class BoardDialogsTests
         var window = await OpenBoardWindowAsync(board);
         try
         {
-            var face = window.GetVisualDescendants().OfType<Border>().Single(border => border.Classes.Contains("dodalu-card"));
-            face.Focus();
-            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
-            await UntilAsync(() => window.GetVisualDescendants().OfType<CardEditDialog>().Any());
-            var editor = window.GetVisualDescendants().OfType<CardEditDialog>().Single();
+            var editor = await OpenCardEditorAsync(window);
             // The popup corrects its size once the editor is laid out.
             await Task.Delay(200);
             Dispatcher.UIThread.RunJobs();
@@ -185,6 +176,16 @@ public sealed class BoardDialogsTests
         {
             await CloseAsync(window);
         }
+    }
+
+    /// <summary>Enter on the board's only card opens its editor, as a click does.</summary>
+    private static async Task<CardEditDialog> OpenCardEditorAsync(MainWindow window)
+    {
+        var card = window.GetVisualDescendants().OfType<Border>().Single(border => border.Classes.Contains("dodalu-card"));
+        card.Focus();
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await UntilAsync(() => window.GetVisualDescendants().OfType<CardEditDialog>().Any());
+        return window.GetVisualDescendants().OfType<CardEditDialog>().Single();
     }
 
     /// <summary>The header's edit toggle opens the board edit pane.</summary>
