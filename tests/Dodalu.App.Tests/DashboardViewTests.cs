@@ -311,4 +311,43 @@ public sealed class DashboardViewTests
 
         Assert.Equal([placeholder], board.AddColumnLaunchers);
     }
+
+    [AvaloniaFact]
+    public async Task A_stage_title_edit_left_with_Escape_is_not_saved()
+    {
+        var board = await OpenAsync();
+        board.View.IsBoardEditing = true;
+        var window = TopLevel.GetTopLevel(board.View)!;
+        Column(board.View, "doing").GetLogicalDescendants().OfType<Control>()
+            .First(control => control.Classes.Contains("dodalu-kb") && Equals(control.Tag, "doing")).Focus();
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Dispatcher.UIThread.RunJobs();
+        window.KeyTextInput("Ready");
+
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Empty(board.TitleEdits);
+    }
+
+    [AvaloniaFact]
+    public async Task An_open_bucket_whose_cards_the_search_hides_offers_no_remove_link()
+    {
+        string bucketId = "";
+        var board = await OpenAsync(async (controller, root) =>
+        {
+            bucketId = (await controller.CreateBucketAsync(root, "doing", "Auth")).State!.Cards.Single().Id;
+            await controller.CreateCardInBucketAsync(root, bucketId, "Login");
+        });
+        var bucket = board.View.FindCardControl(bucketId)!;
+        bucket.RaiseEvent(new ContextRequestedEventArgs());
+        Click(bucket.ContextMenu!, "Open");
+        Dispatcher.UIThread.RunJobs();
+
+        board.View.SetTextSearch("Auth", includeDocs: false, docMatchCardIds: null);
+
+        var pane = board.View.GetLogicalDescendants().OfType<Border>().Single(border => border.Classes.Contains("dodalu-bucket-pane"));
+        Assert.DoesNotContain(pane.GetLogicalDescendants().OfType<TextBlock>(), text => text.Text is "Archive this" or "Delete this");
+        Assert.Contains(pane.GetLogicalDescendants().OfType<TextBlock>(), text => text.Text == "No cards");
+    }
 }

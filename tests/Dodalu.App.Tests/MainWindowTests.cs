@@ -2,10 +2,14 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using VelmeRex.Dodalu.App.Services;
 using VelmeRex.Dodalu.App.Views;
+using VelmeRex.Dodalu.Core.Commands;
+using VelmeRex.MetalChain;
 using VelmeRex.MetalOculus.Avalonia;
 using static VelmeRex.Dodalu.App.Tests.WelcomeViewTests;
 
@@ -78,6 +82,42 @@ public sealed class MainWindowTests
 
             Assert.False(help.IsOpen);
             Assert.Single(window.FindControl<MetalOculusPaneContainer>("WorkspacePaneContainer")!.ColumnDefinitions);
+        }
+        finally
+        {
+            await CloseAsync(window);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Ctrl_C_in_the_search_box_copies_its_text_while_a_card_is_selected()
+    {
+        TestEnvironment.SkipWhereHomeIsNotRedirected();
+        var board = TestEnvironment.NewFolder("copy-text");
+        var card = (await App.BuildServices().GetRequiredService<IMediator>()
+            .Send(new CreateCardRequest(board, new BoardCardInput { Title = "Alpha" }))).Card;
+        var window = await OpenBoardWindowAsync(board);
+        try
+        {
+            var dashboard = (DashboardView)window.FindControl<ContentControl>("DashboardContentHost")!.Content!;
+            dashboard.RestoreCardSelection([card.Id], card.Id);
+            var search = window.FindControl<TextBox>("BoardSearchBox")!;
+            search.Focus();
+            window.KeyTextInput("Alp");
+            search.SelectAll();
+
+            await window.Clipboard!.ClearAsync();
+
+            window.KeyPress(Key.C, RawInputModifiers.Control, PhysicalKey.C, "c");
+            string? copied = null;
+            for (var waited = 0; copied is null && waited < 10_000; waited += 20)
+            {
+                await Task.Delay(20);
+                Dispatcher.UIThread.RunJobs();
+                copied = await window.Clipboard.TryGetTextAsync();
+            }
+
+            Assert.Equal("Alp", copied);
         }
         finally
         {

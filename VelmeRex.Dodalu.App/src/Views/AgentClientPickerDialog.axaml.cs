@@ -127,7 +127,6 @@ public sealed record AgentClientOption(
 
 public enum AgentClientPickerOutcome
 {
-    Confirmed,
     Dismissed,
     Install
 }

@@ -389,8 +389,10 @@ public sealed partial class ColorSwatchPicker : UserControl
         finally
         {
             // Cleared even if the dialog throws, so the custom button can open a new session
-            // afterwards.
+            // afterwards. The close is noted here too, so the click that light-dismissed the
+            // dialog from the custom button does not reopen it.
             _customColorSession = null;
+            NoteCustomToggleClosed();
         }
     }
 

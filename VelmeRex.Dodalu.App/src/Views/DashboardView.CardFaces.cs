@@ -120,10 +120,11 @@ public sealed partial class DashboardView : UserControl
                     break;
                 case Key.Escape:
                     args.Handled = true;
-                    host.Content = CreateTitleDisplay(stage);
-                    // Escape discards the typed text. Marking the edit finished makes the Commit
-                    // guard ignore any later LostFocus, so the discarded text is not saved.
+                    // Escape discards the typed text. Marking the edit finished first makes the
+                    // Commit guard ignore the LostFocus that replacing the box raises, so the
+                    // discarded text is not saved.
                     committed = true;
+                    host.Content = CreateTitleDisplay(stage);
                     ClearInlineTitleEditTracking();
                     break;
             }

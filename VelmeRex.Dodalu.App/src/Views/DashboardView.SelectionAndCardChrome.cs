@@ -827,8 +827,9 @@ public sealed partial class DashboardView : UserControl
         KeyboardNavigation.SetIsTabStop(button, false);
         ToolTip.SetTip(button, $"Copy card reference ({reference})");
         var clickModifiers = KeyModifiers.None;
-        // Modifiers are captured on press because the Click event does not carry them.
-        button.PointerPressed += (_, args) => clickModifiers = args.KeyModifiers;
+        // Modifiers are captured on press because the Click event does not carry them. The button
+        // marks the press handled, so the handler is added for handled events too.
+        button.AddHandler(PointerPressedEvent, (_, args) => clickModifiers = args.KeyModifiers, handledEventsToo: true);
         button.Click += async (_, args) =>
         {
             args.Handled = true;

@@ -437,10 +437,11 @@ public sealed partial class DashboardView : UserControl
                 CreateCardInBucketRequested?.Invoke(this, new CreateCardInBucketLaunchRequest(bucket.Id, launcher)));
         }
 
-        // The remove link is offered only while the bucket has no children after filtering.
+        // The remove link is offered only while the bucket has no active children at all, not
+        // when a filter hides them.
         var cardsHost = CreatePackedCardsHost(stage, children, widthUnits, control => AttachParentDropHandlers(control, bucketParent),
             null,
-            children.Count == 0 ? CreateEmptyBucketRemoveLink(bucket) : null,
+            _state is not null && DodaluBoardRules.ActiveChildCount(_state, bucket.Id) == 0 ? CreateEmptyBucketRemoveLink(bucket) : null,
             MutedBrush(),
             bucketGhostAdd);
 

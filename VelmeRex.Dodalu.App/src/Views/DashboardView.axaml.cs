@@ -219,7 +219,9 @@ public sealed partial class DashboardView : UserControl
                 return;
             }
 
-            if (TryClearBoardKeyboardFocus())
+            // A typing surface keeps its Escape, so a text box can discard its edit.
+            if (!KeyboardFocusNavigation.IsTypingSurface(TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement())
+                && TryClearBoardKeyboardFocus())
             {
                 e.Handled = true;
                 return;

@@ -496,6 +496,7 @@ public sealed partial class MainWindow
         await CloseBoardEditPaneAsync();
         ResetDashboard();
         _currentProjectRoot = null;
+        await CloseAgentsPaneAsync();
         _cardDocumentPane.ProjectRoot = null;
         _cardDocumentPane.TryBuildPasteMarkdownAsync = null;
         _cardDocumentPane.TryBuildDropMarkdownAsync = null;

@@ -37,8 +37,9 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        // An earlier handler, such as a focused text box, may already have used this key.
-        if (e.Handled)
+        // An earlier handler may already have used this key. In the tunnel phase no text box has
+        // seen it yet, so a focused typing surface keeps it.
+        if (e.Handled || KeyboardFocusNavigation.IsTypingSurface(FocusManager?.GetFocusedElement()))
         {
             return;
         }

@@ -380,7 +380,7 @@ public sealed partial class MainWindow
             "Choose which AI clients should get Dodalu MCP guidance for this project. Dodalu will also register MCP for the selected clients when possible.",
             options);
         // A cancelled picker or an empty confirmed selection writes nothing to the project.
-        if (result.Outcome != AgentClientPickerOutcome.Confirmed || result.Selected.Count == 0)
+        if (result.Outcome != AgentClientPickerOutcome.Install || result.Selected.Count == 0)
             return;
 
         await ApplyAgentClientSelectionAsync(projectRoot, result.Selected);

@@ -412,16 +412,27 @@ public sealed partial class MainWindow : Window
 
         // Reloads are suppressed during the write so the watcher does not treat this window's own
         // changes as a foreign board-state reload.
-        _projectStateWatcher.SuppressReloadsFor(TimeSpan.FromHours(1));
-        var result = await _cardAttachments.AddFilesDetailedAsync(projectRoot, cardId, absolutePaths, source: "drop");
-        // When no file was added, the state is not reloaded.
-        if (result.Added.Count == 0)
-            return;
+        try
+        {
+            _projectStateWatcher.SuppressReloadsFor(TimeSpan.FromHours(1));
+            var result = await _cardAttachments.AddFilesDetailedAsync(projectRoot, cardId, absolutePaths, source: "drop");
+            // When no file was added, the state is not reloaded.
+            if (result.Added.Count == 0)
+                return;
 
-        // The state is reloaded and the dashboard refreshed directly, because watcher reloads are
-        // suppressed.
-        var state = await _projects.LoadStateAsync(projectRoot);
-        await RefreshDashboardStateAsync(projectRoot, state);
+            // The state is reloaded and the dashboard refreshed directly, because watcher reloads are
+            // suppressed.
+            var state = await _projects.LoadStateAsync(projectRoot);
+            await RefreshDashboardStateAsync(projectRoot, state);
+        }
+        catch (Exception ex)
+        {
+            await ConfirmDialog.ShowMessageAsync(
+                this,
+                title: "Could not attach files",
+                message: ex.Message,
+                confirmText: "OK");
+        }
     }
 
     private async Task<bool> ConfirmAttachmentCopyAsync(

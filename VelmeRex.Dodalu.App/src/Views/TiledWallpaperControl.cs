@@ -45,10 +45,11 @@ public sealed class TiledWallpaperControl : Control
         var size = Bounds.Size;
         var sourceRect = new Rect(_bitmap.Size);
 
-        // Counts round up, so a 1000-wide control with 256-wide tiles gets 4 columns, and the last
-        // one extends past the edge.
+        // Counts round up, so a 1000-wide control with 256-wide tiles gets 4 columns; the last one
+        // is cut at the edge by the clip.
         var columns = Math.Max(1, (int)Math.Ceiling(size.Width / tileWidth));
         var rows = Math.Max(1, (int)Math.Ceiling(size.Height / tileHeight));
+        using var clip = context.PushClip(new Rect(size));
         for (var row = 0; row < rows; row++)
         for (var column = 0; column < columns; column++)
         {

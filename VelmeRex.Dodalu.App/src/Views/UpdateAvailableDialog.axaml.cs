@@ -32,14 +32,14 @@ public sealed partial class UpdateAvailableDialog : Window
         var dialog = new UpdateAvailableDialog(update);
         var result = await dialog.ShowDialog<UpdatePromptOutcome?>(owner);
         // A null result, such as closing the window without a button, becomes the enum's zero
-        // value.
+        // value, Skip.
         return result.GetValueOrDefault();
     }
 }
 
 public enum UpdatePromptOutcome
 {
+    Skip,
     UpdateNow,
-    UpdateOnExit,
-    Skip
+    UpdateOnExit
 }
