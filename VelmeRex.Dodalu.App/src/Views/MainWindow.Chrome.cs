@@ -525,6 +525,7 @@ public sealed partial class MainWindow
         var welcome = new WelcomeView();
         welcome.NewBoardRequested += async (_, launcher) => await RunNewBoardWizardAsync(launcher);
         welcome.OpenBoardRequested += async (_, folder) => await OpenRecentProjectAsync(folder, false);
+        welcome.OpenFolderRequested += async (_, _) => await PickFolderAsync();
         // After removing a board, the sort preferences change, or the tiles are reordered, the
         // whole welcome page is rebuilt by calling ShowWelcomeAsync again.
         welcome.RemoveBoardRequested += async (_, folder) =>

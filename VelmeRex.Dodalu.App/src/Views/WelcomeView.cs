@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using VelmeRex.Dodalu.App.Models;
 using VelmeRex.Dodalu.App.Services;
@@ -43,7 +42,7 @@ public sealed class WelcomeView : UserControl
         _newBoardButton = new Button { Content = "New Board" };
         _newBoardButton.Click += (_, _) => NewBoardRequested?.Invoke(this, _newBoardButton);
         var openFolderButton = new Button { Content = "Open Folder…" };
-        openFolderButton.Click += async (_, _) => await PickFolderAsync();
+        openFolderButton.Click += (_, _) => OpenFolderRequested?.Invoke(this, EventArgs.Empty);
 
         _sortBox = new ComboBox
         {
@@ -143,6 +142,8 @@ public sealed class WelcomeView : UserControl
     public event EventHandler<Control>? NewBoardRequested;
 
     public event EventHandler<string>? OpenBoardRequested;
+
+    public event EventHandler? OpenFolderRequested;
 
     public event EventHandler<string>? RemoveBoardRequested;
 
@@ -338,21 +339,5 @@ public sealed class WelcomeView : UserControl
         order.Remove(source);
         order.Insert(_boardPaths.IndexOf(targetPath), source);
         BoardsReordered?.Invoke(this, order);
-    }
-
-    private async Task PickFolderAsync()
-    {
-        var storage = TopLevel.GetTopLevel(this)?.StorageProvider;
-        if (storage is null)
-            return;
-
-        var folders = await storage.OpenFolderPickerAsync(new FolderPickerOpenOptions
-        {
-            Title = "Open Dodalu board folder",
-            AllowMultiple = false
-        });
-        var path = folders.FirstOrDefault()?.TryGetLocalPath();
-        if (!string.IsNullOrWhiteSpace(path))
-            OpenBoardRequested?.Invoke(this, path);
     }
 }
