@@ -27,6 +27,21 @@ public sealed class McpFacadeTests
     }
 
     [Fact]
+    public async Task Create_card_tool_with_only_a_title_uses_the_first_stage_and_refuses_an_unknown_stage()
+    {
+        using var board = new TestBoard();
+        await board.Send(new ReplaceStagesRequest(board.Root,
+            [new StageDefinition { Id = "backlog", Title = "Backlog" }, new StageDefinition { Id = "doing", Title = "Doing" }]));
+        var facade = board.Services.GetRequiredService<DodaluBoardMcpFacade>();
+
+        var created = await facade.InvokeToolAsync("dodalu_create_card", new JsonObject { ["projectRoot"] = board.Root, ["title"] = "No stage given" });
+
+        Assert.Equal("backlog", created["card"]!["parent"]!["id"]!.GetValue<string>());
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            facade.InvokeToolAsync("dodalu_create_card", new JsonObject { ["projectRoot"] = board.Root, ["title"] = "X", ["stage"] = "to-do" }));
+    }
+
+    [Fact]
     public async Task Unknown_tools_and_folders_without_a_board_are_refused()
     {
         using var board = new TestBoard();

@@ -20,17 +20,17 @@ public sealed class BoardCardInput
 
     /// <summary>
     /// Title must be non-null, or Trim throws. Parent wins over Stage, and with neither the card
-    /// lands in "to-do". Kind matches "bucket" case-insensitively, and anything else becomes a
-    /// plain card.
+    /// lands in <paramref name="defaultStage"/>. Kind matches "bucket" case-insensitively, and
+    /// anything else becomes a plain card.
     /// </summary>
-    public CardRecord ToCard() => new()
+    public CardRecord ToCard(string defaultStage) => new()
     {
         Id = Id?.Trim() ?? "",
         Title = DodaluBoardRules.Truncate(Title!.Trim(), 80),
         Kind = string.Equals(Kind, "bucket", StringComparison.OrdinalIgnoreCase)
             ? "bucket" : "card",
         Parent = Parent?.Clone()
-            ?? CardParent.ForStage(string.IsNullOrWhiteSpace(Stage) ? "to-do" : Stage!),
+            ?? CardParent.ForStage(string.IsNullOrWhiteSpace(Stage) ? defaultStage : Stage!),
         Index = Order ?? 0,
         Summary = string.IsNullOrWhiteSpace(Summary) ? null : Summary.Trim(),
         Tags = [],

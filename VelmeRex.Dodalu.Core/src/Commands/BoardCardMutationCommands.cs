@@ -29,7 +29,7 @@ public sealed class CreateCardHandler(DodaluBoardStore store)
                     .Select(static stage => stage.Id)
                     .FirstOrDefault() ?? "to-do";
 
-                var card = request.Card.ToCard();
+                var card = request.Card.ToCard(firstStage);
                 card.Id = CardIds.AllocateNextId(board);
 
                 // A bucket always sits under a stage. An explicit stage parent wins, then Stage,
