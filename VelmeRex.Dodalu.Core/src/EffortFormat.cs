@@ -63,11 +63,11 @@ public static class EffortFormat
             return false;
         }
 
-        // The invariant culture is tried first, so "1,5" reads as 15 even where the current
-        // culture uses a decimal comma; the current culture only rescues input the invariant parse
-        // rejects.
-        if (decimal.TryParse(trimmed, NumberStyles.Number, CultureInfo.InvariantCulture, out var raw)
-            || decimal.TryParse(trimmed, NumberStyles.Number, CultureInfo.CurrentCulture, out raw))
+        // The invariant culture is tried first, and neither parse allows thousands separators, so
+        // "1,5" reads as 1.5 where the current culture uses a decimal comma and is refused where it
+        // does not.
+        if (decimal.TryParse(trimmed, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var raw)
+            || decimal.TryParse(trimmed, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out raw))
         {
             try
             {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Nodes;
 using VelmeRex.Dodalu.Core.Commands;
 
@@ -40,5 +41,24 @@ public sealed class EffortTests
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => board.Send(new SetCardInitialEstimateRequest(board.Root, bucket.Id, 1)));
         Assert.False(File.Exists(Path.Combine(board.Root, "dodalu.work.json")));
+    }
+
+    [Fact]
+    public void A_comma_is_a_decimal_separator_under_de_DE_and_refused_under_en_US()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Assert.True(EffortFormat.TryParse("1,5", out var comma));
+            Assert.True(EffortFormat.TryParse("1.5", out var dot));
+            Assert.Equal((1.5m, 1.5m), (comma, dot));
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
+            Assert.False(EffortFormat.TryParse("1,5", out _));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }
