@@ -178,6 +178,23 @@ public sealed class BoardDialogsTests
         }
     }
 
+    [Fact]
+    public async Task A_quick_board_moved_into_a_folder_that_holds_one_of_its_names_is_refused_with_nothing_moved()
+    {
+        var projects = App.BuildServices().GetRequiredService<DodaluProjectService>();
+        var board = await projects.CreateLocalBoardAsync("Move me");
+        Directory.CreateDirectory(Path.Combine(board, "docs"));
+        File.WriteAllText(Path.Combine(board, "notes.md"), "");
+        var folder = TestEnvironment.NewFolder("move-clash");
+        Directory.CreateDirectory(Path.Combine(folder, "docs"));
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => projects.MoveLocalBoardToFolderAsync(board, folder));
+
+        Assert.Contains("“docs”", refused.Message);
+        Assert.Equal(["docs"], Directory.EnumerateFileSystemEntries(folder).Select(Path.GetFileName));
+        Assert.True(File.Exists(Path.Combine(board, "notes.md")));
+    }
+
     /// <summary>Enter on the board's only card opens its editor, as a click does.</summary>
     private static async Task<CardEditDialog> OpenCardEditorAsync(MainWindow window)
     {

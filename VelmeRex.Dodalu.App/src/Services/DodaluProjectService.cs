@@ -276,7 +276,7 @@ public sealed class DodaluProjectService
     /// </summary>
     /// <remarks>
     /// Cross-volume paths cannot use a single atomic rename, so entries fall back to copy-then-delete.
-    /// Each entry is checked for a name conflict in the destination before it is moved.
+    /// Every entry is checked for a name conflict in the destination before any is moved.
     /// </remarks>
     public async Task MoveLocalBoardToFolderAsync(string sourceRoot, string destinationRoot)
     {
@@ -324,6 +324,17 @@ public sealed class DodaluProjectService
             "shell.json"
         };
 
+        // A conflicting name refuses the move before any entry has been moved.
+        foreach (var entry in Directory.EnumerateFileSystemEntries(source))
+        {
+            var name = Path.GetFileName(entry);
+            var target = Path.Combine(destination, name);
+            if (!excludedFromMove.Contains(name) && (File.Exists(target) || Directory.Exists(target)))
+            {
+                throw new InvalidOperationException("Cannot move “" + name + "”: it already exists in the destination folder.");
+            }
+        }
+
         foreach (var entry in Directory.EnumerateFileSystemEntries(source))
         {
             var name = Path.GetFileName(entry);
@@ -333,13 +344,6 @@ public sealed class DodaluProjectService
             }
 
             var target = Path.Combine(destination, name);
-            // Entries moved before a conflicting name stay in the destination; nothing is moved
-            // back.
-            if (File.Exists(target) || Directory.Exists(target))
-            {
-                throw new InvalidOperationException("Cannot move “" + name + "”: it already exists in the destination folder.");
-            }
-
             if (File.Exists(entry))
             {
                 MoveFileAcrossVolumes(entry, target);
