@@ -1132,6 +1132,12 @@ public sealed partial class MetalOculusMarkdownDocumentHost : UserControl
 			return;
 		}
 
+		// A selection is removed first, so the text takes its place.
+		if (_editor.SelectionLength > 0)
+		{
+			_editor.Document.Remove(_editor.SelectionStart, _editor.SelectionLength);
+		}
+
 		InsertAtOffset(_editor.CaretOffset, text);
 	}
 
