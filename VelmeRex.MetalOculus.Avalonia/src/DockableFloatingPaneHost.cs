@@ -18,7 +18,7 @@ public sealed class DockableFloatingPaneHost(
     private Border? _frame;
     /// <summary>
     /// Set only while this class closes the window itself. The Closed handler checks it, so closing
-    /// for docking neither records bounds nor calls onClosedByUser.
+    /// for docking does not call onClosedByUser.
     /// </summary>
     private bool _movingToWorkspace;
 
@@ -197,9 +197,9 @@ public sealed class DockableFloatingPaneHost(
             if (_movingToWorkspace)
                 return;
 
-            // On a user close, bounds are recorded before the content is removed. Window is
-            // cleared so the next Show builds a new window.
-            CaptureIfAllowed(window, suppressBoundsCapture);
+            // Bounds are not recorded here, where the position may already read (0,0); PositionChanged
+            // and Resized have kept them current. Window is cleared so the next Show builds a new
+            // window.
             window.Content = null;
             DetachContent();
             Window = null;
