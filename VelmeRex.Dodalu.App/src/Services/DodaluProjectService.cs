@@ -324,26 +324,22 @@ public sealed class DodaluProjectService
             "shell.json"
         };
 
+        var moves = Directory.EnumerateFileSystemEntries(source)
+            .Where(entry => !excludedFromMove.Contains(Path.GetFileName(entry)))
+            .Select(entry => (Entry: entry, Target: Path.Combine(destination, Path.GetFileName(entry))))
+            .ToList();
+
         // A conflicting name refuses the move before any entry has been moved.
-        foreach (var entry in Directory.EnumerateFileSystemEntries(source))
+        foreach (var (entry, target) in moves)
         {
-            var name = Path.GetFileName(entry);
-            var target = Path.Combine(destination, name);
-            if (!excludedFromMove.Contains(name) && (File.Exists(target) || Directory.Exists(target)))
+            if (File.Exists(target) || Directory.Exists(target))
             {
-                throw new InvalidOperationException("Cannot move “" + name + "”: it already exists in the destination folder.");
+                throw new InvalidOperationException("Cannot move “" + Path.GetFileName(entry) + "”: it already exists in the destination folder.");
             }
         }
 
-        foreach (var entry in Directory.EnumerateFileSystemEntries(source))
+        foreach (var (entry, target) in moves)
         {
-            var name = Path.GetFileName(entry);
-            if (excludedFromMove.Contains(name))
-            {
-                continue;
-            }
-
-            var target = Path.Combine(destination, name);
             if (File.Exists(entry))
             {
                 MoveFileAcrossVolumes(entry, target);
