@@ -100,8 +100,10 @@ public sealed class MainWindowTests
         try
         {
             var dashboard = (DashboardView)window.FindControl<ContentControl>("DashboardContentHost")!.Content!;
-            dashboard.RestoreCardSelection([card.Id], card.Id);
             var search = window.FindControl<TextBox>("BoardSearchBox")!;
+            // The search box shows once the header has read the board.
+            await UntilAsync(() => search.IsEffectivelyVisible);
+            dashboard.RestoreCardSelection([card.Id], card.Id);
             search.Focus();
             window.KeyTextInput("Alp");
             search.SelectAll();
